@@ -1,0 +1,12 @@
+using NovelBusMessageDefine;
+
+namespace TomoRecon
+{
+    public class TomoReconFactory
+    {
+        public static ITomoRecon getTomoReconInstance()
+        {
+            return new TomoReconProcessUnit();
+        }
+    }
+}
