@@ -279,7 +279,7 @@ namespace TomoRecon
         public static bool SaveCardiacReorientation_InputFile(string strFilePath, AutoCardiacReorientationParams param)
         {
             bool bRet = false;
-            string strFilePathName2Read = AlgorithmHelper.AlgorithmReconTemplatesPath + @"\AutoCardiacReorientation.par";
+            string strFilePathName2Read = AlgorithmHelper.AlgorithmReconTemplatesPath + @"/AutoCardiacReorientation.par";
             if (!File.Exists(strFilePathName2Read))
             {
                 System.Windows.MessageBox.Show("心轴重定向模板参数文件不存在");

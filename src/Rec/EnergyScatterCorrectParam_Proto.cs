@@ -2,13 +2,8 @@ using System.Diagnostics;
 using System;
 using System.IO;
 using System.Text;
-using NovelDicomInfo;
 using NovelImageObjectNS;
-using Merge;
-using NovelMedicalPlatformConfig;
 using NovelPathHelper;
-using DicomFileAPI;
-using Phantom;
 
 namespace TomoRecon
 {
@@ -74,7 +69,7 @@ namespace TomoRecon
         /// <returns>返回更新是否成功</returns>
         public static bool SaveScatterCorrection_InputFile(string strFilePath, EnergyScatterCorrectParam param)
         {
-            String strExeParPath = AlgorithmHelper.AlgorithmReconTemplatesPath + "\\ScatterCorrection_Template.par";
+            String strExeParPath = AlgorithmHelper.AlgorithmReconTemplatesPath + "/ScatterCorrection_Template.par";
             if (!File.Exists(strExeParPath))
             {
                 Debug.WriteLine("散射校正模板参数文件不存在，读取路径为：" + strExeParPath);
@@ -231,7 +226,7 @@ namespace TomoRecon
         public static EnergyScatterCorrectParam fromProto(EnergyScatterCorrectionParam_Proto scParamInProto, string strParentDir)
         {
             EnergyScatterCorrectParam scParam = new EnergyScatterCorrectParam();
-            scParam.strProjFileName = strParentDir + "\\" + scParamInProto.StrProjFileName;
+            scParam.strProjFileName = strParentDir + "/" + scParamInProto.StrProjFileName;
             scParam.nPrjDataType = scParamInProto.NPrjDataType;
             scParam.usPrjDataOffset = (UInt16)scParamInProto.UsPrjDataOffset;
             scParam.nPrjXDimSize = scParamInProto.NPrjXDimSize;

@@ -1,5 +1,4 @@
 using System;
-using NovelDicomInfo;
 
 namespace TomoRecon
 {
@@ -46,7 +45,7 @@ namespace TomoRecon
             fbpParam.nAngleRangeOfSimpleOrbit = proto.NAngleRangeOfSimpleOrbit;
             fbpParam.nStartAngleOfSimpleOrbit = proto.NStartAngleOfSimpleOrbit;
             fbpParam.nUseComplexOrbit = proto.NUseComplexOrbit;
-            fbpParam.strCpOrbitFileName = strParentDir + "\\" + proto.StrCpOrbitFileName;
+            fbpParam.strCpOrbitFileName = strParentDir + "/" + proto.StrCpOrbitFileName;
             return fbpParam;
         }
     }

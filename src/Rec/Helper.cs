@@ -1,5 +1,3 @@
-using Novel.Utils;
-
 namespace TomoRecon
 {
     // reconstruction algorithm type

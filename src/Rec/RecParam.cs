@@ -1,9 +1,5 @@
 using System;
-using Chameleon.PureData.Commands;
-using Chameleon.PureData.Scintigraphy;
-using NovelDicomInfo;
 using NovelImageObjectNS;
-using NovelMedicalPlatformConfig;
 using NovelPathHelper;
 
 namespace TomoRecon

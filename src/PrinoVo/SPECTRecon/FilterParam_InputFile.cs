@@ -91,7 +91,7 @@ namespace TomoRecon
         {
 
             //1.验证参数文件模板是否存在
-            String inputFilePath = AlgorithmHelper.AlgorithmReconTemplatesPath + "\\Filter_Template.par";
+            String inputFilePath = AlgorithmHelper.AlgorithmReconTemplatesPath + "/Filter_Template.par";
             if (!File.Exists(inputFilePath))
             {
                 Debug.WriteLine("滤波模板参数文件不存在，读取路径为：" + inputFilePath);

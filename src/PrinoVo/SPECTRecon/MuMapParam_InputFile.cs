@@ -11,7 +11,7 @@ namespace TomoRecon
     {
         public String strCTDataFileName = "in.ct";
         public String strOutputDataName = "out.decay";
-        public String strAttenuationCoefName { get; } = AlgorithmHelper.AlgorithmReconTemplatesPath + "\\MuMap.par";
+        public String strAttenuationCoefName { get; } = AlgorithmHelper.AlgorithmReconTemplatesPath + "/MuMap.par";
         public int nCTDataType = 2;
         public int nCTDataOffSet = 0;
         public int nOutputDataOffSet = 0;
@@ -77,7 +77,7 @@ namespace TomoRecon
         public static MuMapParam fromProto(AttenCorrectionParam_Proto proto, string strParentDir)
         {
             MuMapParam param = new MuMapParam();
-            param.strCTDataFileName = strParentDir + "\\" + proto.StrCTDataFileName;
+            param.strCTDataFileName = strParentDir + "/" + proto.StrCTDataFileName;
             param.nCTDataType = proto.NCTDataType;
             param.nCTDataOffSet = proto.NCTDataOffSet;
             param.nCTXDimSize = proto.NCTXDimSize;
@@ -197,7 +197,7 @@ namespace TomoRecon
         {
 
             //1.验证参数文件模板是否存在
-            String inputFilePath = AlgorithmHelper.AlgorithmReconTemplatesPath + "\\AttenCorrection_Template.par";
+            String inputFilePath = AlgorithmHelper.AlgorithmReconTemplatesPath + "/AttenCorrection_Template.par";
             if (!File.Exists(inputFilePath))
             {
                 Debug.WriteLine("衰减校正模板参数文件不存在，读取路径为：" + inputFilePath);

@@ -66,7 +66,7 @@ namespace TomoRecon
         public static OSEMReconParam fromProto(OSEMReconParam_Proto proto, string strParentDir)
         {
             OSEMReconParam param = new OSEMReconParam();
-            param.strProjectionFileName = strParentDir + "\\" + proto.StrProjectionFileName;
+            param.strProjectionFileName = strParentDir + "/" + proto.StrProjectionFileName;
             param.nPrjDataOffSet = proto.NPrjDataOffSet;
             param.nPrjDataType = proto.NPrjDataType;
             param.nPrjXDimSize = proto.NPrjXDimSize;
@@ -79,7 +79,7 @@ namespace TomoRecon
             param.fStartAngleOfSimpleOrbit = proto.FStartAngleOfSimpleOrbit;
             param.nUseComplexOrbit = proto.NUseComplexOrbit;
             param.dColFaceToCenterOfFOV = proto.ColFaceToCenterOfFOV;
-            param.strCpOrbitFileName = strParentDir + "\\" + proto.StrCpOrbitFileName;
+            param.strCpOrbitFileName = strParentDir + "/" + proto.StrCpOrbitFileName;
             param.fImage_Pixel_Width = proto.FImagePixelWidth;
             param.fImage_Pixel_Height = proto.FImagePixelHeight;
             param.nIterations = proto.NIterations;

@@ -1,5 +1,3 @@
-using NovelBusMessageDefine;
-
 namespace TomoRecon
 {
     public class TomoReconFactory

@@ -5,9 +5,6 @@ using AlgorithmWrapperCS;
 using System.IO;
 using NovelImageObjectNS;
 using Utils2020;
-using NovelSaveDcmFileInterface;
-using NovelImageDicomCompass;
-using DicomFileAPI;
 using Dicom;
 
 
@@ -73,15 +70,15 @@ namespace TomoRecon
         static TomoReconProcessUnit()
         {
 
-            string strPlatformConfigFilePathFileName = Path.Combine(Directory.GetCurrentDirectory(), @"..\Config\NovelMedicalPlatformConfig.xml");
+            string strPlatformConfigFilePathFileName = Path.Combine(Directory.GetCurrentDirectory(), @"../Config/NovelMedicalPlatformConfig.xml");
 
             NovelMedicalPlatformConfigNS.NovelMedicalPlatformConfig.Instance().LoadConfig(strPlatformConfigFilePathFileName);
 
             m_strSharedServerPath = NovelMedicalPlatformConfigNS.NovelMedicalPlatformConfig.Instance().GetConfigValue(@"SystemConfig\ShareDirection\Localpath");
 
-            m_strPartialReconPath = string.Format(@"TomoRecon\{0:S}_{1:D}", DateTime.Now.ToString("yyyyMMddhhmmssfff"), m_random.Next());
+            m_strPartialReconPath = string.Format(@"TomoRecon/{0:S}_{1:D}", DateTime.Now.ToString("yyyyMMddhhmmssfff"), m_random.Next());
 
-            m_dirInfoOfClass = Directory.CreateDirectory(m_strSharedServerPath + @"\" + m_strPartialReconPath);
+            m_dirInfoOfClass = Directory.CreateDirectory(m_strSharedServerPath + @"/" + m_strPartialReconPath);
 
             if (m_dirInfoOfClass == null || !m_dirInfoOfClass.Exists )
             {
@@ -572,7 +569,7 @@ namespace TomoRecon
             }
 
             ReconEngineInfo rei = new ReconEngineInfo();
-            rei.Dir4Storage = m_strPartialReconPath + @"\" + strQuerierID;
+            rei.Dir4Storage = m_strPartialReconPath + @"/" + strQuerierID;
             rei.QuerierID = strQuerierID;
 
             m_logger.info("new query processed for: " + strQuerierID);
@@ -696,11 +693,11 @@ namespace TomoRecon
         /// </summary>
         private static string getPathInsideClassDir(string strSubName)
         {
-            string strPath = m_dirInfoOfClass.FullName + @"\" + strSubName;
-            string strBase = Path.GetFullPath(m_dirInfoOfClass.FullName).TrimEnd('\\', '/') + @"\";
+            string strPath = m_dirInfoOfClass.FullName + @"/" + strSubName;
+            string strBase = Path.GetFullPath(m_dirInfoOfClass.FullName).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string strFull = Path.GetFullPath(strPath);
 
-            if (!(strFull + @"\").StartsWith(strBase, StringComparison.OrdinalIgnoreCase))
+            if (!(strFull + Path.DirectorySeparatorChar).StartsWith(strBase, StringComparison.OrdinalIgnoreCase))
             {
                 throw new ArgumentException("TOMO Recon: id does not name a dir inside the storage dir: " + strSubName);
             }
@@ -772,14 +769,14 @@ namespace TomoRecon
             param.nFilteredDataOffSet = 0;
 
             param.strOutputFileName = m_strCurrentWorkingPath
-                + @"\Filtered_" + utils.getHashing(param.generateParamString()) + ".dat";// 要求算法模块分别写输出文件和参数文件
+                + @"/Filtered_" + utils.getHashing(param.generateParamString()) + ".dat";// 要求算法模块分别写输出文件和参数文件
 
             bool bSuccess = true;
 
             if (!File.Exists(param.strOutputFileName))
             {
                 string strTempInputFilePathFileName = m_strCurrentWorkingPath 
-                    + string.Format(@"\ParamFile4Filtering_{0:D}.par",m_random.Next()) ;
+                    + string.Format(@"/ParamFile4Filtering_{0:D}.par",m_random.Next()) ;
 
                 bSuccess = FilterParam_InputFile.SaveFilter_InputFile(strTempInputFilePathFileName, param);
 
@@ -825,14 +822,14 @@ namespace TomoRecon
 
             // 要求算法模块分别写输出文件和参数文件
             param.strScatterFileName = m_strCurrentWorkingPath
-                  + @"\PostScatt_" + utils.getHashing(param.generateParamString()) + ".dat";
+                  + @"/PostScatt_" + utils.getHashing(param.generateParamString()) + ".dat";
 
             bool bSuccess = true;
 
             if (!File.Exists(param.strScatterFileName))
             {
                 string strTempInputFilePathFileName = m_strCurrentWorkingPath
-                    + string.Format(@"\ParamFile4Scatt_{0:D}.par",m_random.Next());
+                    + string.Format(@"/ParamFile4Scatt_{0:D}.par",m_random.Next());
 
                 bSuccess = EnergyScatterCorrectParam_InputFile.SaveScatterCorrection_InputFile(strTempInputFilePathFileName, param);
 
@@ -876,7 +873,7 @@ namespace TomoRecon
             param.nOutputDataOffSet = 0;
 
             param.strRegistMatrixName = m_strCurrentWorkingPath
-                  + @"\Regist_" + utils.getHashing(param.HashRegistMatrix()) + ".matrix";
+                  + @"/Regist_" + utils.getHashing(param.HashRegistMatrix()) + ".matrix";
 
             // 将该校正文件写入
             using (BinaryWriter writer = new BinaryWriter(File.Open(param.strRegistMatrixName, FileMode.Create)))
@@ -886,14 +883,14 @@ namespace TomoRecon
 
             // 要求算法模块分别写输出文件和参数文件
             param.strOutputDataName = m_strCurrentWorkingPath
-                  + @"\PostAtten_" + utils.getHashing(param.generateParamString()) + ".dat";
+                  + @"/PostAtten_" + utils.getHashing(param.generateParamString()) + ".dat";
 
             bool bSuccess = true;
 
             if (!File.Exists(param.strOutputDataName))
             {
                 string strTempInputFilePathFileName = m_strCurrentWorkingPath
-                    + string.Format(@"\ParamFile4AttenCorrection_{0:D}.par", m_random.Next());
+                    + string.Format(@"/ParamFile4AttenCorrection_{0:D}.par", m_random.Next());
 
                 bSuccess = MuMapParam_InputFile.SaveMuMap_InputFile(strTempInputFilePathFileName, param);
 
@@ -940,14 +937,14 @@ namespace TomoRecon
 
             // 要求算法模块分别写输出文件和参数文件
             param.strOutputImageFileName = m_strCurrentWorkingPath
-                  + @"\FBPReconed_" + utils.getHashing(param.generateParamString()) + ".dat";
+                  + @"/FBPReconed_" + utils.getHashing(param.generateParamString()) + ".dat";
 
             bool bSuccess = true;
 
             if (!File.Exists(param.strOutputImageFileName))
             {
                 string strTempInputFilePathFileName = m_strCurrentWorkingPath
-                    + string.Format(@"\ParamFile4FBPRecon_{0:D}.par", m_random.Next());
+                    + string.Format(@"/ParamFile4FBPRecon_{0:D}.par", m_random.Next());
 
                 bSuccess = FBPReconParam_InputFile.SaveFBP_TomoReconInputFile(strTempInputFilePathFileName, param);
 
@@ -991,14 +988,14 @@ namespace TomoRecon
 
             // 要求算法模块分别写输出文件和参数文件
             param.strOutputImageFileName = m_strCurrentWorkingPath
-                  + @"\OSEMReconed_" + utils.getHashing(param.generateParamString()) + ".dat";
+                  + @"/OSEMReconed_" + utils.getHashing(param.generateParamString()) + ".dat";
 
             bool bSuccess = true;
 
             if (!File.Exists(param.strOutputImageFileName))
             {
                 string strTempInputFilePathFileName = m_strCurrentWorkingPath
-                    + string.Format(@"\ParamFile4OSEMRecon_{0:D}.par", m_random.Next());
+                    + string.Format(@"/ParamFile4OSEMRecon_{0:D}.par", m_random.Next());
 
                 bSuccess = OSEMReconParam_InputFile.SaveOSEM_TomoReconInputFile(strTempInputFilePathFileName, param);
 
@@ -1047,7 +1044,7 @@ namespace TomoRecon
 
                 AutoCardiacReorientationParams autoACR = new AutoCardiacReorientationParams();
 
-                String strTempPath = m_strCurrentWorkingPath + string.Format(@"\acr_{0:D}_{1:D}_", nManufacturerID, idx_ts) + resultProto.ReconedDataPath;
+                String strTempPath = m_strCurrentWorkingPath + string.Format(@"/acr_{0:D}_{1:D}_", nManufacturerID, idx_ts) + resultProto.ReconedDataPath;
 
                 autoACR.strInputRawDataPathFileName = strTempPath;
                 autoACR.nInputOffset = 0;
@@ -1061,8 +1058,8 @@ namespace TomoRecon
                 autoACR.nWriteResultImage = 1; // write the rotated image.
                 autoACR.nOutputOffset = 0;
                 autoACR.nTimeSlotIdx = idx_ts;// which time slot to apply reorientation
-                autoACR.strOutputParameterPathFileName = m_strCurrentWorkingPath + @"\ACR_" + utils.getHashing(autoACR.generateParamString()) + ".out";
-                autoACR.strRotatedDataPathFileName = m_strCurrentWorkingPath + @"\ACR_" + utils.getHashing(autoACR.generateParamString()) + ".rotated.dat";
+                autoACR.strOutputParameterPathFileName = m_strCurrentWorkingPath + @"/ACR_" + utils.getHashing(autoACR.generateParamString()) + ".out";
+                autoACR.strRotatedDataPathFileName = m_strCurrentWorkingPath + @"/ACR_" + utils.getHashing(autoACR.generateParamString()) + ".rotated.dat";
 
                 if (!File.Exists(autoACR.strOutputParameterPathFileName))
                 {
@@ -1075,7 +1072,7 @@ namespace TomoRecon
             if (bNeedAcr)
             {
 
-                byte[] arrDataFloat = File.ReadAllBytes(m_strCurrentWorkingPath + @"\" + resultProto.ReconedDataPath);
+                byte[] arrDataFloat = File.ReadAllBytes(m_strCurrentWorkingPath + @"/" + resultProto.ReconedDataPath);
                 byte[] arrDataDouble = utils.GetBytes(utils.floats2doubles(utils.GetFloats(arrDataFloat)));
 
                 int nDataSize = resultProto.Dimensions[0] * resultProto.Dimensions[1] * resultProto.Dimensions[2] * sizeof(double);
@@ -1096,7 +1093,7 @@ namespace TomoRecon
                     if (!File.Exists(autoAutoCardiacReorientationParams[idx_ts].strOutputParameterPathFileName))
                     {
                         string strTempInputFilePathFileName = m_strCurrentWorkingPath
-                            + string.Format(@"\ParamFile4ACR_{0:D}_{1:D}.par", m_random.Next(), autoAutoCardiacReorientationParams[idx_ts].nTimeSlotIdx);
+                            + string.Format(@"/ParamFile4ACR_{0:D}_{1:D}.par", m_random.Next(), autoAutoCardiacReorientationParams[idx_ts].nTimeSlotIdx);
 
                         bSuccess = AutoCardiacReorientationParams_InputFile.SaveCardiacReorientation_InputFile(strTempInputFilePathFileName, autoAutoCardiacReorientationParams[idx_ts]);
 

@@ -51,7 +51,7 @@ namespace TomoRecon
 
         public static bool SaveFBP_TomoReconInputFile(string strFilePath, FBPReconParam fbpParam)
         {
-            string strTomoConfigTemplate = AlgorithmHelper.AlgorithmReconTemplatesPath + "\\FBP_Recon_Template.par";
+            string strTomoConfigTemplate = AlgorithmHelper.AlgorithmReconTemplatesPath + "/FBP_Recon_Template.par";
             StreamReader reader = new StreamReader(strTomoConfigTemplate, Encoding.Default);
             FileStream fStream = new FileStream(strFilePath, FileMode.Create);
             StreamWriter writer = new StreamWriter(fStream);

@@ -14,7 +14,7 @@ namespace TomoRecon
         {
             FilterParam param = new FilterParam();
 
-            param.strOrigFileName = strParentDir + "\\" + proto.StrOrigFileName;
+            param.strOrigFileName = strParentDir + "/" + proto.StrOrigFileName;
             param.nOrigDataType = proto.NOrigDataType;
             param.nOrigDataOffSet = proto.NOrigDataOffSet;
             param.nXDimSize = proto.NXDimSize;

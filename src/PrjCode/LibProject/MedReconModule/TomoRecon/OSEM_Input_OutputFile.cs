@@ -72,7 +72,7 @@ namespace TomoRecon
 
         public static bool SaveOSEM_TomoReconInputFile(string strFilePath, OSEMReconParam osemParam)
         {
-            string strPath = NovelPathHelper.AlgorithmHelper.AlgorithmReconTemplatesPath + @"\" + @"OSEM_Recon_Template.par";
+            string strPath = NovelPathHelper.AlgorithmHelper.AlgorithmReconTemplatesPath + @"/" + @"OSEM_Recon_Template.par";
             StreamReader sr = new StreamReader(strPath, System.Text.Encoding.Default);
 
             FileStream fs = new FileStream(strFilePath, FileMode.Create);

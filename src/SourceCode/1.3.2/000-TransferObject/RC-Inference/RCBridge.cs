@@ -4,20 +4,6 @@ using System.Collections.Generic;
 namespace TomoRecon
 {
     public enum DataType { USHORT, FLOAT }
-    public enum NMTomoReconType
-    {
-        TRT_FBP,
-        TRT_OSEM,
-    }
-    public enum OSEM_SYSTEM_MODEL_TYPE
-    {
-        OSEM_NO_MODEL = 1,
-        OSEM_CDR,
-        OSEM_ATN,
-        OSEM_ATN_CDR,
-        OSEM_ATN_SCATTER,
-        OSEM_ATN_SCAT_CDR
-    };
 
     public enum NMFilterType
     {
@@ -42,7 +28,6 @@ namespace TomoRecon
         FD_SD3D,                             // 3D,
         FD_SD3D_Kernel
     };
-    public enum OutputImageType { CountImage, DensityImage };
     public enum ReconRangeType { RRT_ALL, RRT_180 };
     public delegate void ReconCompleteCallback(NovelImageObjectNS.NovelInstance inst, string strDSName, List<CardiacReorientationInfo> infos);
 }
