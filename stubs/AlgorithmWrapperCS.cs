@@ -31,11 +31,6 @@ namespace AlgorithmWrapperCS
         public string AlgStatusType { get; set; }
         public string StatusPayload { get; set; }
         public string StatusType { get; set; }
-
-        public override string ToString()
-        {
-            return string.Format("{0} {1} {2} {3}", ReconID, AlgorithmName, StatusType, StatusPayload);
-        }
     }
 
     public delegate void MessageCallback(ReconStatus status);

@@ -487,6 +487,7 @@ namespace TomoRecon
             catch (Exception ex)
             {
                 m_logger.error("MPHRecon Encountered an exception: " + ex.Message);
+                resultInProto.Outcome = "Failed";
                 return -1024;
             }
         }
