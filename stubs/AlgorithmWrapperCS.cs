@@ -616,19 +616,272 @@ namespace AlgorithmWrapperCS
             });
         }
 
+        // energy-window scatter estimate in the peak window: the side windows' counts per keV times the peak width,
+        // halved when both sides are there (triple-energy-window rule)
         public static int doScattCorrection(string strParamFile, string strReconID)
         {
-            return run("doScattCorrection", strReconID, r => -1);
+            return run("doScattCorrection", strReconID, r =>
+            {
+                var p = readParams(strParamFile);
+                int nx = integer(p, "PrjXDimSize"), nz = integer(p, "PrjZDimSize"), nFrames = integer(p, "Number_of_Frame");
+                double wLow = real(p, "LowEnergySize"), wHigh = real(p, "HighEnergySize"), wPeak = real(p, "PeakEnergySize");
+                int nLow = wLow > 0 ? 1 : -1, nHigh = wHigh > 0 ? (wLow > 0 ? 2 : 1) : -1;
+                int nWindows = integer(p, "Number_of_EnergySize");
+                if (nWindows < 1 + Math.Max(nLow, Math.Max(0, nHigh)))
+                {
+                    throw new InvalidDataException("fewer energy windows than the widths name");
+                }
+                int nFrameSize = nx * nz;
+                float[] data = readSamples(str(p, "ProjectionFileName"), integer(p, "Proj_Data_Header_OffSet"),
+                    nWindows * nFrames * nFrameSize, integer(p, "Proj_Data_Type"));
+                double dScale = (nLow > 0 && nHigh > 0) ? 0.5 : 1.0;
+                float[] est = new float[nFrames * nFrameSize];
+                for (int f = 0; f < nFrames; f++)
+                {
+                    r.Check();
+                    for (int i = f * nFrameSize; i < (f + 1) * nFrameSize; i++)
+                    {
+                        double dLow = nLow > 0 ? data[nLow * nFrames * nFrameSize + i] / wLow : 0;
+                        double dHigh = nHigh > 0 ? data[nHigh * nFrames * nFrameSize + i] / wHigh : 0;
+                        est[i] = (float)((dLow + dHigh) * wPeak * dScale);
+                    }
+                    r.Progress(f + 1, nFrames);
+                }
+                int nFilterType = integer(p, "FilterType");
+                if (nFilterType == 2)
+                {
+                    double dSigma = real(p, "FWHM") / (2 * Math.Sqrt(2 * Math.Log(2)));
+                    double[] sigma = { dSigma / real(p, "Prj_Bin_XSize"), dSigma / real(p, "Prj_Slice_Thickness"), 0 };
+                    est = gaussianSmooth(est, new[] { nx, nz, nFrames }, sigma, sigma.Select(s => 2 * (int)Math.Ceiling(3 * s) + 1).ToArray());
+                }
+                else if (nFilterType == 3)
+                {
+                    var window = frequencyWindow(3, real(p, "CutOff"), integer(p, "Order"));
+                    for (int f = 0; f < nFrames; f++)
+                    {
+                        filterBlock(est, f * nFrameSize, nx, nz, 1, window);
+                    }
+                }
+                else if (nFilterType != 1)
+                {
+                    throw new InvalidDataException("unsupported scatter filter " + nFilterType);
+                }
+                int nOutputType = integer(p, "OutputFileType");
+                if (nOutputType == 2)
+                {
+                    for (int i = 0; i < est.Length; i++)
+                    {
+                        est[i] = Math.Max(0, data[i] - est[i]);
+                    }
+                }
+                else if (nOutputType != 1)
+                {
+                    throw new InvalidDataException("unsupported OutputFileType " + nOutputType);
+                }
+                writeFloats(str(p, "ScatteredFileName"), integer(p, "Output_Data_Header_OffSet"), est);
+                return 0;
+            });
         }
 
+        // the attenuation map (1/mm) on the SPECT grid, from the CT (HU) and the coefficient table
         public static int doAttenCorrection(string strParamFile, string strReconID)
         {
-            return run("doAttenCorrection", strReconID, r => -1);
+            return run("doAttenCorrection", strReconID, r =>
+            {
+                var p = readParams(strParamFile);
+                int[] nCT = { integer(p, "CTXDimSize"), integer(p, "CTYDimSize"), integer(p, "CTZDimSize") };
+                double[] ctPixel = { real(p, "CTPixelSizeX"), real(p, "CTPixelSizeY"), real(p, "CTPixelSizeZ") };
+                double[] ctPos = { real(p, "CTPositionX"), real(p, "CTPositionY"), real(p, "CTPositionZ") };
+                int[] nSP = { integer(p, "SPECTXDimSize"), integer(p, "SPECTYDimSize"), integer(p, "SPECTZDimSize") };
+                double[] spPixel = { real(p, "SPECTPixelSizeX"), real(p, "SPECTPixelSizeY"), real(p, "SPECTSliceThickness") };
+                double[] spPos = { real(p, "SPECTPositionX") + real(p, "SPECTCenterOffsetX"),
+                    real(p, "SPECTPositionY") + real(p, "SPECTCenterOffsetY"), real(p, "SPECTPositionZ") + real(p, "SPECTCenterOffsetZ") };
+                float[] ct = readSamples(str(p, "CTDataFileName"), integer(p, "CTDataOffSet"), nCT[0] * nCT[1] * nCT[2], integer(p, "CTDataType"));
+                float[] m = readSamples(str(p, "RegistMatrixName"), 0, 16, 1);
+                muOfEnergy(str(p, "AttenuationCoefName"), real(p, "SPECTEnergy"), out double dMuWater, out double dMuBone, out double dBoneHU);
+
+                float[] mu = new float[nSP[0] * nSP[1] * nSP[2]];
+                double[] ps = new double[3], idx = new double[3];
+                for (int k = 0; k < nSP[2]; k++)
+                {
+                    r.Check();
+                    for (int j = 0; j < nSP[1]; j++)
+                        for (int i = 0; i < nSP[0]; i++)
+                        {
+                            ps[0] = spPos[0] + i * spPixel[0];
+                            ps[1] = spPos[1] + j * spPixel[1];
+                            ps[2] = spPos[2] + k * spPixel[2];
+                            for (int a = 0; a < 3; a++)
+                            {
+                                double pc = m[4 * a] * ps[0] + m[4 * a + 1] * ps[1] + m[4 * a + 2] * ps[2] + m[4 * a + 3];
+                                idx[a] = (pc - ctPos[a]) / ctPixel[a];
+                            }
+                            double dHU = trilinear(ct, 0, nCT, idx, -1000);
+                            double dMu = dHU <= 0 ? dMuWater * Math.Max(0, 1 + dHU / 1000) : dMuWater + dHU / dBoneHU * (dMuBone - dMuWater);
+                            mu[(k * nSP[1] + j) * nSP[0] + i] = (float)dMu;
+                        }
+                    r.Progress(k + 1, nSP[2]);
+                }
+                writeFloats(str(p, "OutputDataName"), integer(p, "OutputDataOffSet"), mu);
+                return 0;
+            });
         }
 
+        // water's and bone's coefficients at dEnergy (keV), linear in energy between the table's rows
+        static void muOfEnergy(string strTable, double dEnergy, out double dMuWater, out double dMuBone, out double dBoneHU)
+        {
+            var rows = new List<double[]>();
+            dBoneHU = 1000;
+            foreach (string strLine in File.ReadAllLines(strTable))
+            {
+                string[] parts = strLine.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                if (strLine.StartsWith("BoneHU:="))
+                {
+                    dBoneHU = double.Parse(strLine.Substring(8).Trim().TrimEnd(';'), CultureInfo.InvariantCulture);
+                }
+                else if (parts.Length == 3 && !strLine.StartsWith("#"))
+                {
+                    rows.Add(parts.Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray());
+                }
+            }
+            rows.Sort((a, b) => a[0].CompareTo(b[0]));
+            int n = 1;
+            while (n < rows.Count - 1 && rows[n][0] < dEnergy)
+            {
+                n++;
+            }
+            double w = Math.Clamp((dEnergy - rows[n - 1][0]) / (rows[n][0] - rows[n - 1][0]), 0, 1);
+            dMuWater = rows[n - 1][1] + w * (rows[n][1] - rows[n - 1][1]);
+            dMuBone = rows[n - 1][2] + w * (rows[n][2] - rows[n - 1][2]);
+        }
+
+        // the volume (x fastest) at nStart, at fractional indices; dOutside beyond its edges
+        static double trilinear(float[] vol, int nStart, int[] n, double[] idx, double dOutside)
+        {
+            int[] i0 = new int[3];
+            double[] w = new double[3];
+            for (int a = 0; a < 3; a++)
+            {
+                double v = n[a] == 1 ? 0 : idx[a];
+                if (v < -0.5 || v > n[a] - 0.5)
+                {
+                    return dOutside;
+                }
+                v = Math.Clamp(v, 0, n[a] - 1);
+                i0[a] = Math.Min((int)Math.Floor(v), Math.Max(0, n[a] - 2));
+                w[a] = n[a] == 1 ? 0 : v - i0[a];
+            }
+            double s = 0;
+            for (int c = 0; c < 8; c++)
+            {
+                int[] d = { c & 1, (c >> 1) & 1, (c >> 2) & 1 };
+                double wt = 1;
+                int[] at = new int[3];
+                for (int a = 0; a < 3; a++)
+                {
+                    wt *= d[a] == 1 ? w[a] : 1 - w[a];
+                    at[a] = Math.Min(i0[a] + d[a], n[a] - 1);
+                }
+                s += wt * vol[nStart + (at[2] * n[1] + at[1]) * n[0] + at[0]];
+            }
+            return s;
+        }
+
+        // ordered-subsets expectation maximisation, slice by slice (parallel hole), attenuating each ray by the map
+        // and adding the scatter estimate to the forward projection where they are named
         public static int doOSEMRecon(string strParamFile, string strReconID)
         {
-            return run("doOSEMRecon", strReconID, r => -1);
+            return run("doOSEMRecon", strReconID, r =>
+            {
+                var p = readParams(strParamFile);
+                int nx = integer(p, "PrjXDimSize"), nz = integer(p, "PrjZDimSize");
+                int nViews = integer(p, "NumOfPrjViews"), nGates = Math.Max(1, integer(p, "NumofGates"));
+                int nPrj = nGates * nViews * nz * nx;
+                float[] prj = readSamples(str(p, "ProjectionFileName"), integer(p, "PrjDataOffSet"), nPrj, integer(p, "PrjDataType"), true);
+                string strAtn = str(p, "AtnMap_File_Name"), strScatter = str(p, "Scatter_Prj_Est_File");
+                float[] mu = File.Exists(strAtn) ? readSamples(strAtn, integer(p, "AtnMap_Data_Header_OffSet"), nz * nx * nx, 1) : null;
+                float[] est = strScatter.Length > 0 ? readSamples(strScatter, 0, nPrj, 1) : null;
+                double[] angles = viewAngles(nViews, real(p, "StartAngleOfSimpleOrbit"), real(p, "AngleRangeOfSimpleOrbit"));
+                double dPixel = real(p, "Image_Pixel_Width");
+                int nIterations = integer(p, "Iterations");
+                int nSubsets = (nViews + Math.Max(1, integer(p, "Number_of_Views_Per_Subset")) - 1) / Math.Max(1, integer(p, "Number_of_Views_Per_Subset"));
+
+                int nSlice = nx * nx;
+                float[] img = new float[nGates * nz * nSlice];
+                double[] att = new double[nViews * nSlice];
+                for (int z = 0; z < nz; z++)
+                {
+                    for (int v = 0; v < nViews; v++)
+                        for (int i = 0; i < nSlice; i++)
+                            att[v * nSlice + i] = mu == null ? 1 : Math.Exp(-rayIntegral(mu, z * nSlice, nx, i % nx, i / nx, angles[v]) * dPixel);
+                    for (int g = 0; g < nGates; g++)
+                    {
+                        r.Check();
+                        double[] f = Enumerable.Repeat(1.0, nSlice).ToArray(), num = new double[nSlice], den = new double[nSlice];
+                        double[] fp = new double[nx];
+                        for (int it = 0; it < nIterations; it++)
+                            for (int s = 0; s < nSubsets; s++)
+                            {
+                                Array.Clear(num);
+                                Array.Clear(den);
+                                for (int v = s; v < nViews; v += nSubsets)
+                                {
+                                    double cos = Math.Cos(angles[v]), sin = Math.Sin(angles[v]);
+                                    int nRow = ((g * nViews + v) * nz + z) * nx;
+                                    for (int t = 0; t < nx; t++)
+                                        fp[t] = est == null ? 0 : est[nRow + t];
+                                    for (int i = 0; i < nSlice; i++)
+                                    {
+                                        binOf(i % nx, i / nx, nx, cos, sin, out int b0, out double w);
+                                        double a = f[i] * att[v * nSlice + i];
+                                        if (b0 >= 0 && b0 < nx) fp[b0] += (1 - w) * a;
+                                        if (b0 + 1 >= 0 && b0 + 1 < nx) fp[b0 + 1] += w * a;
+                                    }
+                                    for (int i = 0; i < nSlice; i++)
+                                    {
+                                        binOf(i % nx, i / nx, nx, cos, sin, out int b0, out double w);
+                                        double a = att[v * nSlice + i];
+                                        if (b0 >= 0 && b0 < nx)
+                                        {
+                                            den[i] += (1 - w) * a;
+                                            num[i] += fp[b0] > 0 ? (1 - w) * a * prj[nRow + b0] / fp[b0] : 0;
+                                        }
+                                        if (b0 + 1 >= 0 && b0 + 1 < nx)
+                                        {
+                                            den[i] += w * a;
+                                            num[i] += fp[b0 + 1] > 0 ? w * a * prj[nRow + b0 + 1] / fp[b0 + 1] : 0;
+                                        }
+                                    }
+                                }
+                                for (int i = 0; i < nSlice; i++)
+                                    f[i] = den[i] > 0 ? f[i] * num[i] / den[i] : 0;
+                            }
+                        for (int i = 0; i < nSlice; i++)
+                            img[(g * nz + z) * nSlice + i] = (float)f[i];
+                        r.Progress(z * nGates + g + 1, nz * nGates);
+                    }
+                }
+                writeFloats(str(p, "OutputImageFileName"), integer(p, "Output_Image_Header_OffSet"), img);
+                return 0;
+            });
+        }
+
+        // the sum, in pixels, of the map along the ray from pixel (x, y) of a slice toward the detector at dAngle
+        static double rayIntegral(float[] mu, int nStart, int nx, int x, int y, double dAngle)
+        {
+            double dx = -Math.Sin(dAngle), dy = Math.Cos(dAngle), s = 0;
+            int[] n = { nx, nx, 1 };
+            double[] idx = new double[3];
+            for (double l = 0.5; ; l += 1)
+            {
+                idx[0] = x + l * dx;
+                idx[1] = y + l * dy;
+                if (idx[0] < -0.5 || idx[0] > nx - 0.5 || idx[1] < -0.5 || idx[1] > nx - 0.5)
+                {
+                    return s;
+                }
+                s += trilinear(mu, nStart, n, idx, 0);
+            }
         }
 
         public static int doCardiacReorientation(string strParamFile, string strReconID)

@@ -71,6 +71,28 @@ namespace TomoRecon.Tests
             return (i % nx, i / nx % nx, i / (nx * nx));
         }
 
+        // an OSEM request over projections [view][z][x] of 4 mm bins (OSEM data type 1: UInt16), with a Gaussian post-filter
+        public static TomoReconParam_Proto_Ex OSEMRequest(string strClientID, string strPrjFile, int nx, int nz, int nViews)
+        {
+            return new TomoReconParam_Proto_Ex
+            {
+                ReconID = strClientID + "-recon",
+                ClientID = strClientID,
+                ReconType = "OSEM",
+                OSEMParam = new OSEMReconParam_Proto
+                {
+                    StrProjectionFileName = strPrjFile, NPrjDataType = 1, NPrjXDimSize = nx, NPrjZDimSize = nz, NNumOfPrjViews = nViews,
+                    NNumofGates = 1, FPrjBinSize = 4, FPrjSliceThickness = 4, FAngleRangeOfSimpleOrbit = 360, FStartAngleOfSimpleOrbit = 0,
+                    FImagePixelWidth = 4, FImagePixelHeight = 4, NIterations = 4, NNumberOfViewsPerSubset = 6
+                },
+                FilterParam = new FilterParam_Proto
+                {
+                    NXDimSize = nx, NYDimSize = nx, NZDimSize = nz, FPixelSizeX = 4, FPixelSizeY = 4, FSliceThickness = 4,
+                    NType = 3, NFWHM = 6, NXSize = 3, NYSize = 3, NZSize = 3
+                }
+            };
+        }
+
         // an FBP request over projections [view][z][x] of 4 mm bins, without pre-filter
         public static TomoReconParam_Proto_Ex FBPRequest(string strClientID, string strPrjFile, int nx, int nz, int nViews, int nDataType = 0)
         {
