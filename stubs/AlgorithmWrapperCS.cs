@@ -884,9 +884,179 @@ namespace AlgorithmWrapperCS
             }
         }
 
+        // finds the left ventricle as the bright blob: its intensity-weighted centre and its long axis (the principal
+        // axis of the voxels above half the maximum); writes the rotation that turns the long axis onto z, the axis's
+        // angles and the centre, and the volume rotated about the centre
         public static int doCardiacReorientation(string strParamFile, string strReconID)
         {
-            return run("doCardiacReorientation", strReconID, r => -1);
+            return run("doCardiacReorientation", strReconID, r =>
+            {
+                Dictionary<string, string> p;
+                try
+                {
+                    p = readParams(strParamFile);
+                }
+                catch (IOException)
+                {
+                    return (int)procStatus.PROC_ERR_OPEN_INPUT_PARAM_FILE;
+                }
+                int[] n = { integer(p, "Width"), integer(p, "Height"), integer(p, "NumberOfSlices") };
+                double[] spacing = { real(p, "PixelSpaceingAlongX"), real(p, "PixelSpaceingAlongY"), real(p, "PixelSpaceingAlongZ") };
+                int nCount = n[0] * n[1] * n[2];
+                double[] vol = new double[nCount];
+                try
+                {
+                    using (FileStream fs = File.OpenRead(str(p, "InputRawDataPathFileName")))
+                    {
+                        byte[] bytes = new byte[nCount * sizeof(double)];
+                        fs.Position = long.Parse(str(p, "InputOffset"));
+                        fs.ReadExactly(bytes);
+                        Buffer.BlockCopy(bytes, 0, vol, 0, bytes.Length);
+                    }
+                }
+                catch (IOException)
+                {
+                    return (int)procStatus.PROC_ERR_OPEN_INPUT_RAW_DATA_FILE;
+                }
+
+                // centre (pixels) and covariance (mm) of the voxels above half the maximum, weighted by intensity
+                double dHalf = vol.Max() / 2, dSum = 0;
+                double[] centre = new double[3];
+                double[,] cov = new double[3, 3];
+                for (int pass = 0; pass < 2; pass++)
+                {
+                    for (int i = 0; i < nCount; i++)
+                    {
+                        if (vol[i] <= dHalf)
+                        {
+                            continue;
+                        }
+                        double[] pos = { i % n[0], i / n[0] % n[1], i / (n[0] * n[1]) };
+                        if (pass == 0)
+                        {
+                            dSum += vol[i];
+                            for (int a = 0; a < 3; a++) centre[a] += vol[i] * pos[a];
+                            continue;
+                        }
+                        for (int a = 0; a < 3; a++)
+                            for (int b = 0; b < 3; b++)
+                                cov[a, b] += vol[i] * (pos[a] - centre[a]) * spacing[a] * (pos[b] - centre[b]) * spacing[b];
+                    }
+                    if (pass == 0)
+                    {
+                        for (int a = 0; a < 3; a++) centre[a] /= dSum;
+                    }
+                }
+                double[] axis = principalAxis(cov);
+                if (axis[2] < 0)
+                {
+                    axis = axis.Select(v => -v).ToArray();
+                }
+                double dAlpha = Math.Atan2(axis[1], axis[0]) * 180 / Math.PI;
+                double dBeta = Math.Acos(Math.Clamp(axis[2], -1, 1)) * 180 / Math.PI;
+
+                // Rodrigues: the rotation about axis x z that turns the axis onto z
+                double[] k = { axis[1], -axis[0], 0 };
+                double dSin = Math.Sqrt(k[0] * k[0] + k[1] * k[1]), dCos = axis[2];
+                double[] rot = { 1, 0, 0, 0, 1, 0, 0, 0, 1 };
+                if (dSin > 1e-12)
+                {
+                    for (int a = 0; a < 2; a++) k[a] /= dSin;
+                    double[,] kx = { { 0, -k[2], k[1] }, { k[2], 0, -k[0] }, { -k[1], k[0], 0 } };
+                    for (int a = 0; a < 3; a++)
+                        for (int b = 0; b < 3; b++)
+                            rot[3 * a + b] = (a == b ? dCos : 0) + dSin * kx[a, b] + (1 - dCos) * k[a] * k[b];
+                }
+
+                try
+                {
+                    File.WriteAllLines(str(p, "OutputParameterPathFileName"), new[]
+                    {
+                        "# automatic cardiac reorientation results",
+                        "TranslationRotatedMatrix:=" + string.Join(",", rot),
+                        "AlphaAngle:=" + dAlpha,
+                        "BeltaAngle:=" + dBeta,
+                        "GeneralEllipsoidCenter:=" + string.Join(",", centre),
+                    });
+                }
+                catch (IOException)
+                {
+                    return (int)procStatus.PROC_ERR_OPEN_OUTPUT_PARAM_FILE;
+                }
+
+                if (integer(p, "WriteResultImage") == 1)
+                {
+                    // the rotated voxel q comes from c + R^T (q - c), in mm
+                    float[] src = Array.ConvertAll(vol, v => (float)v);
+                    double[] rotated = new double[nCount];
+                    double[] idx = new double[3], d = new double[3];
+                    for (int z = 0; z < n[2]; z++)
+                    {
+                        r.Check();
+                        for (int y = 0; y < n[1]; y++)
+                            for (int x = 0; x < n[0]; x++)
+                            {
+                                d[0] = (x - centre[0]) * spacing[0];
+                                d[1] = (y - centre[1]) * spacing[1];
+                                d[2] = (z - centre[2]) * spacing[2];
+                                for (int a = 0; a < 3; a++)
+                                    idx[a] = centre[a] + (rot[a] * d[0] + rot[3 + a] * d[1] + rot[6 + a] * d[2]) / spacing[a];
+                                rotated[(z * n[1] + y) * n[0] + x] = trilinear(src, 0, n, idx, 0);
+                            }
+                        r.Progress(z + 1, n[2]);
+                    }
+                    try
+                    {
+                        byte[] bytes = new byte[nCount * sizeof(double)];
+                        Buffer.BlockCopy(rotated, 0, bytes, 0, bytes.Length);
+                        writeBytes(str(p, "RotatedDataPathFileName"), long.Parse(str(p, "OutputOffset")), bytes);
+                    }
+                    catch (IOException)
+                    {
+                        return (int)procStatus.PROC_ERR_OPEN_OUTPUT_ROTATED_RAW_DATA_FILE;
+                    }
+                }
+                return (int)procStatus.PROC_ERR_SUCCESS;
+            });
+        }
+
+        // the unit eigenvector of the largest eigenvalue of a symmetric 3 x 3 matrix (Jacobi rotations)
+        static double[] principalAxis(double[,] m)
+        {
+            double[,] a = (double[,])m.Clone(), v = { { 1, 0, 0 }, { 0, 1, 0 }, { 0, 0, 1 } };
+            for (int sweep = 0; sweep < 50; sweep++)
+            {
+                for (int pi = 0; pi < 2; pi++)
+                    for (int qi = pi + 1; qi < 3; qi++)
+                    {
+                        if (Math.Abs(a[pi, qi]) < 1e-15)
+                        {
+                            continue;
+                        }
+                        double theta = 0.5 * Math.Atan2(2 * a[pi, qi], a[qi, qi] - a[pi, pi]);
+                        double c = Math.Cos(theta), s = Math.Sin(theta);
+                        for (int k = 0; k < 3; k++)
+                        {
+                            double akp = a[k, pi], akq = a[k, qi];
+                            a[k, pi] = c * akp - s * akq;
+                            a[k, qi] = s * akp + c * akq;
+                        }
+                        for (int k = 0; k < 3; k++)
+                        {
+                            double apk = a[pi, k], aqk = a[qi, k];
+                            a[pi, k] = c * apk - s * aqk;
+                            a[qi, k] = s * apk + c * aqk;
+                        }
+                        for (int k = 0; k < 3; k++)
+                        {
+                            double vkp = v[k, pi], vkq = v[k, qi];
+                            v[k, pi] = c * vkp - s * vkq;
+                            v[k, qi] = s * vkp + c * vkq;
+                        }
+                    }
+            }
+            int best = Enumerable.Range(0, 3).Aggregate((i, j) => a[j, j] > a[i, i] ? j : i);
+            return new[] { v[0, best], v[1, best], v[2, best] };
         }
         #endregion
     }
