@@ -804,7 +804,8 @@ namespace AlgorithmWrapperCS
                 double[] angles = viewAngles(nViews, real(p, "StartAngleOfSimpleOrbit"), real(p, "AngleRangeOfSimpleOrbit"));
                 double dPixel = real(p, "Image_Pixel_Width");
                 int nIterations = integer(p, "Iterations");
-                int nSubsets = (nViews + Math.Max(1, integer(p, "Number_of_Views_Per_Subset")) - 1) / Math.Max(1, integer(p, "Number_of_Views_Per_Subset"));
+                int nViewsPerSubset = Math.Max(1, integer(p, "Number_of_Views_Per_Subset"));
+                int nSubsets = (nViews + nViewsPerSubset - 1) / nViewsPerSubset;
 
                 int nSlice = nx * nx;
                 float[] img = new float[nGates * nz * nSlice];

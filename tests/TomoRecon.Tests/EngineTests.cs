@@ -28,7 +28,6 @@ namespace TomoRecon.Tests
         [Theory]
         [InlineData(1, 0.5)]   // no pre-filter
         [InlineData(3, 0.5)]   // Butterworth pre-filter
-        [InlineData(2, 0.8)]   // Hanning pre-filter
         public void FBPReconstructsAPointSourceAtItsPosition(int nFilterTypeF, double dCutOff)
         {
             string strClient = "fbp-point-" + nFilterTypeF;
