@@ -810,6 +810,12 @@ namespace AlgorithmWrapperCS
                 int nSlice = nx * nx;
                 float[] img = new float[nGates * nz * nSlice];
                 double[] att = new double[nViews * nSlice];
+                // the bin each pixel falls on in each view, the same for every slice, gate and iteration
+                int[] bins = new int[nViews * nSlice];
+                double[] weights = new double[nViews * nSlice];
+                for (int v = 0; v < nViews; v++)
+                    for (int i = 0; i < nSlice; i++)
+                        binOf(i % nx, i / nx, nx, Math.Cos(angles[v]), Math.Sin(angles[v]), out bins[v * nSlice + i], out weights[v * nSlice + i]);
                 for (int z = 0; z < nz; z++)
                 {
                     for (int v = 0; v < nViews; v++)
@@ -827,20 +833,21 @@ namespace AlgorithmWrapperCS
                                 Array.Clear(den);
                                 for (int v = s; v < nViews; v += nSubsets)
                                 {
-                                    double cos = Math.Cos(angles[v]), sin = Math.Sin(angles[v]);
                                     int nRow = ((g * nViews + v) * nz + z) * nx;
                                     for (int t = 0; t < nx; t++)
                                         fp[t] = est == null ? 0 : est[nRow + t];
                                     for (int i = 0; i < nSlice; i++)
                                     {
-                                        binOf(i % nx, i / nx, nx, cos, sin, out int b0, out double w);
+                                        int b0 = bins[v * nSlice + i];
+                                        double w = weights[v * nSlice + i];
                                         double a = f[i] * att[v * nSlice + i];
                                         if (b0 >= 0 && b0 < nx) fp[b0] += (1 - w) * a;
                                         if (b0 + 1 >= 0 && b0 + 1 < nx) fp[b0 + 1] += w * a;
                                     }
                                     for (int i = 0; i < nSlice; i++)
                                     {
-                                        binOf(i % nx, i / nx, nx, cos, sin, out int b0, out double w);
+                                        int b0 = bins[v * nSlice + i];
+                                        double w = weights[v * nSlice + i];
                                         double a = att[v * nSlice + i];
                                         if (b0 >= 0 && b0 < nx)
                                         {
