@@ -600,7 +600,7 @@ namespace TomoRecon
             {
                 if (null != ct)
                 {
-                    m_dictCT2Spect.Add(ct, spect);
+                    m_dictCT2Spect[ct] = spect;
                 }
                 m_dictSpect2CT.Add(spect, ct);
 
@@ -659,17 +659,17 @@ namespace TomoRecon
         /// </returns>
         private List<Tuple<string, ReconParam>> extractInfo(NovelInstance inst)
         {
-            var study = inst.ParentImageContainer.ParentImageContainer as NovelStudy;
+            var series = inst.ParentImageContainer as NovelSeries;
             string strModality = "NM";
             string strSeriesDate = "00000000";
             string strSeriesTime = "000000";
             string strSeriesDsc = null;
-            if (null != study && study.GetSeriesCount() > 0)
+            if (null != series)
             {
-                strModality = study.GetSeriesAt(0).generalSeriesModule.Modality;
-                strSeriesDate = study.GetSeriesAt(0).generalSeriesModule.SeriesDate;
-                strSeriesTime = study.GetSeriesAt(0).generalSeriesModule.SeriesTime;
-                strSeriesDsc = study.GetSeriesAt(0).generalSeriesModule.SeriesDescription;
+                strModality = series.generalSeriesModule.Modality;
+                strSeriesDate = series.generalSeriesModule.SeriesDate;
+                strSeriesTime = series.generalSeriesModule.SeriesTime;
+                strSeriesDsc = series.generalSeriesModule.SeriesDescription;
             }
             if (null == strSeriesDsc || 0 == strSeriesDsc.Length)
             {

@@ -18,13 +18,7 @@ namespace NovelImageObjectNS
 
     public class NovelStudy : NovelImageContainer
     {
-        internal readonly List<NovelSeries> m_listSeries = new List<NovelSeries>();
-
         public NovelStudy() : base(null) { }
-
-        public int GetSeriesCount() => m_listSeries.Count;
-
-        public NovelSeries GetSeriesAt(int nIndex) => m_listSeries[nIndex];
     }
 
     public class GeneralSeriesModule
@@ -40,10 +34,7 @@ namespace NovelImageObjectNS
     {
         public GeneralSeriesModule generalSeriesModule { get; } = new GeneralSeriesModule();
 
-        public NovelSeries(NovelStudy study) : base(study)
-        {
-            study?.m_listSeries.Add(this);
-        }
+        public NovelSeries(NovelStudy study) : base(study) { }
     }
 
     public class NMMultiframeModule

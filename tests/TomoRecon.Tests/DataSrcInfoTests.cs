@@ -12,13 +12,15 @@ namespace TomoRecon.Tests
     public class DataSrcInfoTests
     {
         // a dual-head 360 degree SPECT acquisition of 30 views a head; windows given as (lower, upper) keV
-        static NovelInstance spect(double[] photopeaks, params (double, double)[] windows)
+        static NovelInstance spect(double[] photopeaks, params (double, double)[] windows) =>
+            spect(new NovelStudy(), "Myocardial SPECT", photopeaks, windows);
+
+        static NovelInstance spect(NovelStudy study, string strDescription, double[] photopeaks, params (double, double)[] windows)
         {
-            var study = new NovelStudy();
             var series = new NovelSeries(study);
             series.generalSeriesModule.SeriesDate = "20261210";
             series.generalSeriesModule.SeriesTime = "101500";
-            series.generalSeriesModule.SeriesDescription = "Myocardial SPECT";
+            series.generalSeriesModule.SeriesDescription = strDescription;
             var inst = new NovelInstance(series) { Height = 64 };
             inst.nmIsotopeModule.PhotopeakEnergies.AddRange(photopeaks);
             foreach (var (lower, upper) in windows)
@@ -66,6 +68,22 @@ namespace TomoRecon.Tests
             // anterior: head 2 at its first view (180 degrees); left lateral: head 1 at view 16 (90 degrees)
             Assert.Equal(new[] { 2, 2, 1, 1, 1, 1, 1, 1, 1 }, p.frameAnt.FrameVectors);
             Assert.Equal(new[] { 2, 1, 1, 1, 1, 1, 1, 16, 1 }, p.frameLeftLateral.FrameVectors);
+        }
+
+        [Fact]
+        public void RestAndStressOfOneStudyWithOneCTAreNamedByTheirOwnSeries()
+        {
+            var study = new NovelStudy();
+            var rest = spect(study, "Rest", new[] { 140.5 }, (126, 154));
+            var stress = spect(study, "Stress", new[] { 140.5 }, (126, 154));
+            var ct = new NovelSeries(new NovelStudy());
+            var ds = new DataSrcInfo();
+            ds.Add(rest, ct);
+            ds.Add(stress, ct);
+
+            Assert.Equal(new List<string> { "NM20261210101500-Rest_EnergyWindow_1" }, ds.getDSNamesBySpectInst(rest));
+            Assert.Equal(new List<string> { "NM20261210101500-Stress_EnergyWindow_1" }, ds.getDSNamesBySpectInst(stress));
+            Assert.Same(ct, ds.getCompanionCT(stress));
         }
 
         [Fact]

@@ -73,6 +73,7 @@ namespace TomoRecon.Tests
             request.ReconType = "MLEM";
             Assert.NotEqual(0, engine.doRecon(request, ref result));
             Assert.NotEqual("Succeeded", result.Outcome);
+            Assert.Equal(WorkingStatus.FAILED, engine.getWorkingStatus());
         }
 
         // runs an FBP request; onStatus sees each status the engine reports, with the engine

@@ -28,6 +28,10 @@ namespace TomoRecon.Tests
 
             Assert.True(FilterCurveGenerators.CWF_ButterworthWindow(0.5, 4, 0.01, pts));
             Assert.Equal(0.5, pts[50].m_dY, 9);
+            // the rect window drops to zero at its Nyquist value, in order
+            Assert.True(FilterCurveGenerators.CWF_RectWindow(0.5, 0.125, pts));
+            Assert.Equal(new[] { 0, 0.125, 0.25, 0.375, 0.5, 0.5, 0.625, 0.75, 0.875 }, pts.Select(pt => pt.m_dX));
+            Assert.Equal(new[] { 1.0, 1, 1, 1, 1, 0, 0, 0, 0 }, pts.Select(pt => pt.m_dY));
             Assert.True(FilterCurveGenerators.CWF_HannWindow(0.5, 0.01, pts));
             Assert.Equal(0.5, pts[25].m_dY, 9);
             Assert.Equal(0.0, pts[50].m_dY, 9);

@@ -488,6 +488,15 @@ namespace TomoRecon
             {
                 m_logger.error("MPHRecon Encountered an exception: " + ex.Message);
                 resultInProto.Outcome = "Failed";
+
+                m_mtxStatus.WaitOne();
+
+                m_eWorkStatus = WorkingStatus.FAILED;
+
+                m_mtxStatus.ReleaseMutex();
+
+                AlgorithmWrapper.RemoveParallelHoleListener(this);
+
                 return -1024;
             }
         }
@@ -1010,6 +1019,16 @@ namespace TomoRecon
                 else
                 {
                     m_logger.info("failed to write OSEMRecon par file, ReconID: " + m_strReconID);
+                }
+            }
+
+            if (!bSuccess) // 失败清理文件
+            {
+                m_logger.info("OSEM recon failed, ReconID: " + m_strReconID);
+
+                if (File.Exists(param.strOutputImageFileName))
+                {
+                    File.Delete(param.strOutputImageFileName);
                 }
             }
 

@@ -21,7 +21,7 @@ namespace TomoRecon
 
                 if (dX == fNyquist)
                 {
-                    pts.Add(new NMPoint(0, dY));
+                    pts.Add(new NMPoint(dX, 0));
                 }
             }
             return true;
