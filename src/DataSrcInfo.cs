@@ -224,7 +224,7 @@ namespace TomoRecon
             } // End of null != filePath
         }
 
-        public CardiacReorientationInfo CardiacReorientationInfo_ => info;
+        public CardiacReorientationInfo CardiacReorientationInfo => info;
     }
 
     /// <summary>
@@ -685,80 +685,80 @@ namespace TomoRecon
             var listEnergyWindow = info.EnergyWindowPeaks;
             for (int i = 0; i < listEnergyWindow.Count; i++)
             {
-                ReconParam arrayParam = new ReconParam();
+                ReconParam reconParam = new ReconParam();
 
                 var lowerEnergyWindow = info.getLowerEnergyWindow(listEnergyWindow[i].EnergyWindowIdx);
                 var upperEnergyWindow = info.getUpperEnergyWindow(listEnergyWindow[i].EnergyWindowIdx);
 
                 // 启用散射校正
-                arrayParam.bEnableScatterCorrection = null != lowerEnergyWindow || null != upperEnergyWindow;
+                reconParam.bEnableScatterCorrection = null != lowerEnergyWindow || null != upperEnergyWindow;
 
                 // 启用衰减校正
                 // 这个标志意味着能量窗数据源对应的心脏 CT 是否存在
-                arrayParam.bEnableAttenCorrection = null != m_dictSpect2CT[inst];
+                reconParam.bEnableAttenCorrection = null != m_dictSpect2CT[inst];
 
                 // 启用自动心脏重定向
-                arrayParam.AutoCardicReorientation = bAutoCardicReorientation;
+                reconParam.AutoCardicReorientation = bAutoCardicReorientation;
 
 
                 // 掩膜起始位置
-                arrayParam.nMaskStartIdx = 0;
+                reconParam.nMaskStartIdx = 0;
                 // 掩膜结束位置
-                arrayParam.nMaskEndIdx = inst.Height - 1;
+                reconParam.nMaskEndIdx = inst.Height - 1;
                 // 系列描述
-                arrayParam.SerialDescription = strSeriesDsc;
+                reconParam.SerialDescription = strSeriesDsc;
                 // 配准矩阵
-                arrayParam.RegistMatrix = utils.getRegistMatrix(inst);
+                reconParam.RegistMatrix = utils.getRegistMatrix(inst);
 
                 // 起始角度
-                arrayParam.dStartAngle = infoDetector.dStartAngle;
+                reconParam.dStartAngle = infoDetector.dStartAngle;
                 // 采集角度
-                arrayParam.ScanArc = infoDetector.TotalScanArc;
+                reconParam.ScanArc = infoDetector.TotalScanArc;
 
                 // 时间片数
-                arrayParam.NumOfTimeSlots = inst.nmMultiframeModule.NumberOfTimeSlots;
-                arrayParam.NumOfTimeSlots = arrayParam.NumOfTimeSlots > 0 ? arrayParam.NumOfTimeSlots : 1;
+                reconParam.NumOfTimeSlots = inst.nmMultiframeModule.NumberOfTimeSlots;
+                reconParam.NumOfTimeSlots = reconParam.NumOfTimeSlots > 0 ? reconParam.NumOfTimeSlots : 1;
 
                 // 获取 180 度视角帧的图像
                 var idxInfoAnt = utils.getSpotIndexByAngle(inst, 180.0);
                 var arrayFrames = inst.GetFrame_NM(listEnergyWindow[i].EnergyWindowIdx, idxInfoAnt.Item1,
                     -1, -1, -1, -1, -1, -1, -1);
-                arrayParam.frameAnt = arrayFrames[idxInfoAnt.Item2];
+                reconParam.frameAnt = arrayFrames[idxInfoAnt.Item2];
 
                 // 获取 90 度视角帧的图像
                 var idxInfoLeftLateral = utils.getSpotIndexByAngle(inst, 90.0);
                 if (idxInfoLeftLateral.Item1 == idxInfoAnt.Item1)
                 {
-                    arrayParam.frameLeftLateral = arrayFrames[idxInfoLeftLateral.Item2];
+                    reconParam.frameLeftLateral = arrayFrames[idxInfoLeftLateral.Item2];
                 }
                 else
                 {
                     arrayFrames = inst.GetFrame_NM(listEnergyWindow[i].EnergyWindowIdx, idxInfoLeftLateral.Item1,
                         -1, -1, -1, -1, -1, -1, -1);
-                    arrayParam.frameLeftLateral = arrayFrames[idxInfoLeftLateral.Item2];
+                    reconParam.frameLeftLateral = arrayFrames[idxInfoLeftLateral.Item2];
                 }
 
 
                 string strDSName = strModality + strSeriesDate + strSeriesTime + "-" + strSeriesDsc + "_" + String.Format("EnergyWindow_{0:D}", listEnergyWindow[i].EnergyWindowIdx);
 
                 // 数据源名称
-                arrayParam.DataSrcName = strDSName;
+                reconParam.DataSrcName = strDSName;
                 // 能量窗索引
-                arrayParam.EnergyWindowIndex = listEnergyWindow[i].EnergyWindowIdx;
+                reconParam.EnergyWindowIndex = listEnergyWindow[i].EnergyWindowIdx;
                 // 下能量窗宽度
-                arrayParam.LowerScatterEnergyWindowWidth = null == lowerEnergyWindow ? 0.0 :
+                reconParam.LowerScatterEnergyWindowWidth = null == lowerEnergyWindow ? 0.0 :
                     lowerEnergyWindow.EnergyWidth;
                 // 上能量窗宽度
-                arrayParam.UpperScatterEnergyWindowWidth = null == upperEnergyWindow ? 0.0 :
+                reconParam.UpperScatterEnergyWindowWidth = null == upperEnergyWindow ? 0.0 :
                     upperEnergyWindow.EnergyWidth;
                 // 峰值窗宽
-                arrayParam.PeakEnergyWindowWidth = listEnergyWindow[i].EnergyWidth;
+                reconParam.PeakEnergyWindowWidth = listEnergyWindow[i].EnergyWidth;
                 // 配置的能量窗个数
-                arrayParam.NumOfEnergyWindows = 1 + (null == lowerEnergyWindow ? 0 : 1) + (null == upperEnergyWindow ? 0 : 1);
+                reconParam.NumOfEnergyWindows = 1 + (null == lowerEnergyWindow ? 0 : 1) + (null == upperEnergyWindow ? 0 : 1);
 
                 // 执行添加操作
-                listRet.Add(new Tuple<string, ReconParam>(strDSName, arrayParam));
-                arrayParam.Manufacture = inst != null ?
+                listRet.Add(new Tuple<string, ReconParam>(strDSName, reconParam));
+                reconParam.Manufacture = inst != null ?
                             inst.DcmFileObj?.GetDataset()?.Get<string>(DicomTag.Manufacturer, 0)?.Trim('\0', ' ') : null;
                 m_dictDSName2IsotopeInfo[strDSName] = info;
             }

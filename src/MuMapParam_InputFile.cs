@@ -151,7 +151,7 @@ namespace TomoRecon
         }
 
         // 衰减校正参数字符串定义，与参数文件中定义是对应的
-        public static readonly String[] SCATTERCORRECTION_SETTING_STRING = {
+        public static readonly String[] MUMAP_SETTING_STRING = {
             "CTDataFileName:=",      
             "OutputDataName:=",
             "AttenuationCoefName:=",
@@ -218,15 +218,15 @@ namespace TomoRecon
                             Boolean bIsCorrectionArg = false;
                             line = sr.ReadLine();
                             String tempArgLine = line.Trim(new char[] { ' ' });
-                            int nIndex = Array.FindIndex(SCATTERCORRECTION_SETTING_STRING, 0, str =>
+                            int nIndex = Array.FindIndex(MUMAP_SETTING_STRING, 0, str =>
                             {
                                 return tempArgLine.Contains(str) && tempArgLine.StartsWith(str);
                             });
 
-                            if (nIndex != -1) //tempArgLine不是注释语句，包含在SCATTERCORRECTION_SETTING_STRING
+                            if (nIndex != -1) //tempArgLine不是注释语句，包含在MUMAP_SETTING_STRING
                             {
                                 bIsCorrectionArg = true;
-                                sw.Write(SCATTERCORRECTION_SETTING_STRING[nIndex]);
+                                sw.Write(MUMAP_SETTING_STRING[nIndex]);
                                 switch ((MUMAP_SETTING)nIndex) // 依次写入对应的值
                                 {
                                     case MUMAP_SETTING.MUMAP_SETTING_CTDataFileName:

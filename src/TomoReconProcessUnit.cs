@@ -163,7 +163,7 @@ namespace TomoRecon
                         return 0;
                     }
 
-                    if ( ( nRet = this.doScattCorrecttion(ScParam) ) != 0)
+                    if ( ( nRet = this.doScattCorrection(ScParam) ) != 0)
                     {
                         resultInProto.Outcome = "Failed";
 
@@ -824,7 +824,7 @@ namespace TomoRecon
         //////////////////////////////////////////////////////////////
         // 散射校正算法，返回0代表成功，不成功返回ErrorCode
         #region doScattCorrection
-        private int doScattCorrecttion(EnergyScatterCorrectParam param)
+        private int doScattCorrection(EnergyScatterCorrectParam param)
         {
             m_logger.info("doScattCorrection starts..., ReconID: " + m_strReconID);
 
@@ -1047,7 +1047,7 @@ namespace TomoRecon
             int nRet = 0;
             m_logger.info("doCardiacReOrientation begins...");
 
-            List<AutoCardiacReorientationParams> autoAutoCardiacReorientationParams = new List<AutoCardiacReorientationParams>();
+            List<AutoCardiacReorientationParams> autoCardiacReorientationParams = new List<AutoCardiacReorientationParams>();
 
             int nManufacturerID = AutoCardiacReorientationParams.getManufacturerID(strManufactureName);
 
@@ -1086,7 +1086,7 @@ namespace TomoRecon
                     bNeedAcr = true;
                 }
 
-                autoAutoCardiacReorientationParams.Add(autoACR);
+                autoCardiacReorientationParams.Add(autoACR);
             }
 
             if (bNeedAcr)
@@ -1108,14 +1108,14 @@ namespace TomoRecon
 
                     Buffer.BlockCopy(arrDataDouble, idx_ts * nDataSize, arr, 0, nDataSize);
 
-                    File.WriteAllBytes(autoAutoCardiacReorientationParams[idx_ts].strInputRawDataPathFileName, arr);
+                    File.WriteAllBytes(autoCardiacReorientationParams[idx_ts].strInputRawDataPathFileName, arr);
 
-                    if (!File.Exists(autoAutoCardiacReorientationParams[idx_ts].strOutputParameterPathFileName))
+                    if (!File.Exists(autoCardiacReorientationParams[idx_ts].strOutputParameterPathFileName))
                     {
                         string strTempInputFilePathFileName = m_strCurrentWorkingPath
-                            + string.Format(@"/ParamFile4ACR_{0:D}_{1:D}.par", m_random.Next(), autoAutoCardiacReorientationParams[idx_ts].nTimeSlotIdx);
+                            + string.Format(@"/ParamFile4ACR_{0:D}_{1:D}.par", m_random.Next(), autoCardiacReorientationParams[idx_ts].nTimeSlotIdx);
 
-                        bSuccess = AutoCardiacReorientationParams_InputFile.SaveCardiacReorientation_InputFile(strTempInputFilePathFileName, autoAutoCardiacReorientationParams[idx_ts]);
+                        bSuccess = AutoCardiacReorientationParams_InputFile.SaveCardiacReorientation_InputFile(strTempInputFilePathFileName, autoCardiacReorientationParams[idx_ts]);
 
                         if (bSuccess)
                         {
@@ -1130,12 +1130,12 @@ namespace TomoRecon
                             {// 如果自旋失败，清除对应文件
                                 m_logger.info(string.Format("ACR failed: SlotIdx = {0:D}, ReconID = {1:S}", idx_ts, m_strReconID));
 
-                                if (File.Exists(autoAutoCardiacReorientationParams[idx_ts].strOutputParameterPathFileName))
+                                if (File.Exists(autoCardiacReorientationParams[idx_ts].strOutputParameterPathFileName))
                                 {
-                                    File.Delete(autoAutoCardiacReorientationParams[idx_ts].strOutputParameterPathFileName);
+                                    File.Delete(autoCardiacReorientationParams[idx_ts].strOutputParameterPathFileName);
                                 }
 
-                                string strTemp = string.Format("{0:D}", autoAutoCardiacReorientationParams[idx_ts].nTimeSlotIdx);
+                                string strTemp = string.Format("{0:D}", autoCardiacReorientationParams[idx_ts].nTimeSlotIdx);
 
                                 if ((int)procStatus.PROC_ERR_OPEN_INPUT_PARAM_FILE == nRet)
                                 {
@@ -1176,13 +1176,13 @@ namespace TomoRecon
 
             resultProto.ReorientationResults.Clear();
 
-            foreach (AutoCardiacReorientationParams acrPs in autoAutoCardiacReorientationParams)
+            foreach (AutoCardiacReorientationParams acrPs in autoCardiacReorientationParams)
             {
                 CardiacReorientationInfo infoTemp = new CardiacReorientationInfo();
                 if (File.Exists(acrPs.strOutputParameterPathFileName))
                 {
                     AutoCardiacReorientationResults acrResults = new AutoCardiacReorientationResults(acrPs.strOutputParameterPathFileName);
-                    infoTemp = acrResults.CardiacReorientationInfo_;
+                    infoTemp = acrResults.CardiacReorientationInfo;
                 }
 
                 CardiacReorientationResult res = new CardiacReorientationResult();
