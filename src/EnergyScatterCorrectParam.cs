@@ -106,10 +106,10 @@ namespace TomoRecon
                                         sw.Write(param.nPrjDataType);
                                         break;
                                     case SCATTERCORRECTION_SETTING.SCATTERCORRECTION_Proj_Data_Header_Offset:
-                                        sw.Write((int)param.usPrjDataOffset);
+                                        sw.Write(param.usPrjDataOffset);
                                         break;
                                     case SCATTERCORRECTION_SETTING.SCATTERCORRECTION_Output_Data_Header_OffSet:
-                                        sw.Write((int)param.usOutputDataOffset);
+                                        sw.Write(param.usOutputDataOffset);
                                         break;
                                     case SCATTERCORRECTION_SETTING.SCATTERCORRECTION_PrjXDimSize:
                                         sw.Write(param.nPrjXDimSize);

@@ -70,12 +70,9 @@ namespace TomoRecon
                     if (strHead.Contains(strInputMark))
                     {
                         bFlag = true;
-                        FBP_RECON_SETTING recon_setting = (FBP_RECON_SETTING)i;
+                        writer.Write(FBP_RECON_SETTING_STRING[i] + " ");
 
-                        string strMid = FBP_RECON_SETTING_STRING[i] + " ";
-                        writer.Write(strMid);
-
-                        switch (recon_setting)
+                        switch ((FBP_RECON_SETTING)i)
                         {
                             case FBP_RECON_SETTING.FBP_ProjectionFileName:
                                 writer.Write(fbpParam.strProjectionFileName);
@@ -131,8 +128,7 @@ namespace TomoRecon
                 }
                 if (!bFlag)
                 {
-                    string strContent = strReadLine + "\n";
-                    writer.Write(strContent);
+                    writer.Write(strReadLine + "\n");
                 }
             }
             writer.Flush();

@@ -330,7 +330,7 @@ namespace TomoRecon
             {
                 if (i < nKernelSize)
                 {
-                    pMetzDataIn[i] = (double)pMyMetzKernel[i];
+                    pMetzDataIn[i] = pMyMetzKernel[i];
                 }
                 else
                 {

@@ -72,7 +72,7 @@ namespace TomoRecon
 
         public static bool SaveOSEM_TomoReconInputFile(string strFilePath, OSEMReconParam osemParam)
         {
-            string strPath = NovelPathHelper.AlgorithmHelper.AlgorithmReconTemplatesPath + @"/" + @"OSEM_Recon_Template.par";
+            string strPath = NovelPathHelper.AlgorithmHelper.AlgorithmReconTemplatesPath + "/OSEM_Recon_Template.par";
             StreamReader sr = new StreamReader(strPath, System.Text.Encoding.Default);
 
             FileStream fs = new FileStream(strFilePath, FileMode.Create);
@@ -89,9 +89,8 @@ namespace TomoRecon
                     if (strTempLine.Contains(strTemPara) && strTempLine.StartsWith(strTemPara))
                     {
                         bIsDealWith = true;
-                        SPECT_OSEM_RECON_SETTING eWriteMode = (SPECT_OSEM_RECON_SETTING)ii;
                         sw.Write(SPECT_OSEM_RECON_SETTING_STRING[ii]);
-                        switch (eWriteMode)
+                        switch ((SPECT_OSEM_RECON_SETTING)ii)
                         {
                             case SPECT_OSEM_RECON_SETTING.OSEM_ProjectionFileName: sw.Write(osemParam.strProjectionFileName); break;
                             case SPECT_OSEM_RECON_SETTING.OSEM_PrjXDimSize: sw.Write(osemParam.nPrjXDimSize); break;
@@ -132,8 +131,7 @@ namespace TomoRecon
                 }
                 if (!bIsDealWith)
                 {
-                    string strWrite = line + "\n";
-                    sw.Write(strWrite);
+                    sw.Write(line + "\n");
                 }
             }
             sw.Flush();

@@ -301,7 +301,7 @@ namespace TomoRecon
             {
                 GaussianFilter originFilter = FilterInfo4Scatt as GaussianFilter;
                 GaussianFilter clonedFilter = new GaussianFilter(originFilter.FilterDim, originFilter.FWHM,
-                    (int)originFilter.KernelSize[0], (int)originFilter.KernelSize[1], (int)originFilter.KernelSize[2]);
+                    originFilter.KernelSize[0], originFilter.KernelSize[1], originFilter.KernelSize[2]);
                 recParam.FilterInfo4Scatt = clonedFilter;
             }
             else if (NMFilterType.FT_NoFilter == FilterInfo4Scatt.FilterType)
@@ -320,7 +320,7 @@ namespace TomoRecon
             {
                 GaussianFilter originFilter = FilterInfo4FBP as GaussianFilter;
                 GaussianFilter clonedFilter = new GaussianFilter(originFilter.FilterDim, originFilter.FWHM,
-                    (int)originFilter.KernelSize[0], (int)originFilter.KernelSize[1], (int)originFilter.KernelSize[2]);
+                    originFilter.KernelSize[0], originFilter.KernelSize[1], originFilter.KernelSize[2]);
                 recParam.FilterInfo4FBP = clonedFilter;
             }
             else if (NMFilterType.FT_NoFilter == FilterInfo4FBP.FilterType)
@@ -339,7 +339,7 @@ namespace TomoRecon
             {
                 GaussianFilter originFilter = FilterInfo4OSEM as GaussianFilter;
                 GaussianFilter clonedFilter = new GaussianFilter(originFilter.FilterDim, originFilter.FWHM,
-                    (int)originFilter.KernelSize[0], (int)originFilter.KernelSize[1], (int)originFilter.KernelSize[2]);
+                    originFilter.KernelSize[0], originFilter.KernelSize[1], originFilter.KernelSize[2]);
                 recParam.FilterInfo4OSEM = clonedFilter;
             }
             else if (NMFilterType.FT_NoFilter == FilterInfo4OSEM.FilterType)

@@ -14,7 +14,7 @@ namespace TomoRecon {
         {
             // Binary Search to approximate given value
             int left = 0;
-            int right = 9;
+            int right = EnergyLevels.Length - 1;
             while (left <= right)
             {
                 int middle = (left + right) / 2;

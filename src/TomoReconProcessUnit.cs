@@ -238,8 +238,8 @@ namespace TomoRecon
                     if ( paramInProto.EnableSC)
                     {
                         filterParam.strOrigFileName = ScParam.strScatterFileName;
-                        filterParam.nOrigDataOffSet = (int)ScParam.usOutputDataOffset;
-                        filterParam.nOrigDataType = 1;
+                        filterParam.nOrigDataOffSet = ScParam.usOutputDataOffset;
+                        filterParam.nOrigDataType = (int)DataType.FLOAT;
                     }
 
                     if (ShouldStop())
@@ -284,7 +284,7 @@ namespace TomoRecon
 
                     fbpReconParam.strProjectionFileName = filterParam.strOutputFileName;
                     fbpReconParam.nPrjDataOffSet = (ulong)filterParam.nFilteredDataOffSet;
-                    fbpReconParam.nPrjDataType = 1;
+                    fbpReconParam.nPrjDataType = (int)DataType.FLOAT;
 
                     if (ShouldStop())
                     {
@@ -393,8 +393,8 @@ namespace TomoRecon
                     FilterParam filterParam = FilterParam.fromProto(paramInProto.FilterParam, m_strCurrentWorkingPath);
 
                     filterParam.strOrigFileName = osemReconParam.strOutputImageFileName;
-                    filterParam.nOrigDataOffSet = (int)osemReconParam.nOutput_Image_Header_OffSet;
-                    filterParam.nOrigDataType = 1;
+                    filterParam.nOrigDataOffSet = osemReconParam.nOutput_Image_Header_OffSet;
+                    filterParam.nOrigDataType = (int)DataType.FLOAT;
 
                     if (ShouldStop())
                     {
