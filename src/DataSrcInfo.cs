@@ -6,6 +6,7 @@ using NovelMedicalPlatformConfigNS;
 using NovelPathHelper;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -182,7 +183,7 @@ namespace TomoRecon
                             List<double> list_value = new List<double>();
                             foreach (var v in arr_str)
                             {
-                                list_value.Add(Convert.ToDouble(v));
+                                list_value.Add(Convert.ToDouble(v, CultureInfo.InvariantCulture));
                             }
 
                             if (9 == list_value.Count)
@@ -194,13 +195,13 @@ namespace TomoRecon
                         else if (strLine.StartsWith("AlphaAngle:="))
                         {
                             strLine = strLine.Substring(nIndex + 1);
-                            info.Alpha = Convert.ToDouble(strLine);
+                            info.Alpha = Convert.ToDouble(strLine, CultureInfo.InvariantCulture);
                         }
                         // beta
                         else if (strLine.StartsWith("BeltaAngle:="))
                         {
                             strLine = strLine.Substring(nIndex + 1);
-                            info.Beta = Convert.ToDouble(strLine);
+                            info.Beta = Convert.ToDouble(strLine, CultureInfo.InvariantCulture);
                         }
                         // 椭圆中心
                         else if (strLine.StartsWith("GeneralEllipsoidCenter:="))
@@ -210,7 +211,7 @@ namespace TomoRecon
                             List<double> list_value = new List<double>();
                             foreach (var v in arr_str)
                             {
-                                list_value.Add(Convert.ToDouble(v));
+                                list_value.Add(Convert.ToDouble(v, CultureInfo.InvariantCulture));
                             }
                             if (3 == list_value.Count)
                             {
@@ -324,13 +325,13 @@ namespace TomoRecon
                                         sw.Write(param.nNumberOfSlices);
                                         break;
                                     case ACRParam.ACR_PixelSpacingX:
-                                        sw.Write(string.Format("{0:F9}", param.dPixelSpaceingAlongX));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.dPixelSpaceingAlongX));
                                         break;
                                     case ACRParam.ACR_PixelSpacingY:
-                                        sw.Write(string.Format("{0:F9}", param.dPixelSpaceingAlongY));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.dPixelSpaceingAlongY));
                                         break;
                                     case ACRParam.ACR_PixelSpacingZ:
-                                        sw.Write(string.Format("{0:F9}", param.dPixelSpaceingAlongZ));
+                                        sw.Write(string.Format(CultureInfo.InvariantCulture, "{0:F9}", param.dPixelSpaceingAlongZ));
                                         break;
                                     case ACRParam.ACR_ManufactureID:
                                         sw.Write(param.nManufacturerID);

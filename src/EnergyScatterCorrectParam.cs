@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System;
 using System.IO;
+using System.Globalization;
 using System.Text;
 using NovelImageObjectNS;
 using NovelPathHelper;
@@ -124,19 +125,19 @@ namespace TomoRecon
                                         sw.Write(param.nNumber_Of_EnergySize);
                                         break;
                                     case SCATTERCORRECTION_SETTING.SCATTERCORRECTION_LowEnergySize:
-                                        sw.Write(String.Format("{0:F9}", param.fLowEnergySize));
+                                        sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fLowEnergySize));
                                         break;
                                     case SCATTERCORRECTION_SETTING.SCATTERCORRECTION_HighEnergySize:
-                                        sw.Write(String.Format("{0:F9}", param.fHighEnergySize));
+                                        sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fHighEnergySize));
                                         break;
                                     case SCATTERCORRECTION_SETTING.SCATTERCORRECTION_PeakEnergySize:
-                                        sw.Write(String.Format("{0:F9}", param.fPeakEnergySize));
+                                        sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fPeakEnergySize));
                                         break;
                                     case SCATTERCORRECTION_SETTING.SCATTERCORRECTION_Prj_Bin_XSize:
-                                        sw.Write(String.Format("{0:F9}", param.fPrjBinXSize));
+                                        sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fPrjBinXSize));
                                         break;
                                     case SCATTERCORRECTION_SETTING.SCATTERCORRECTION_Prj_Bin_ZSize:
-                                        sw.Write(String.Format("{0:F9}", param.fPrjBinZSize));
+                                        sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fPrjBinZSize));
                                         break;
                                     case SCATTERCORRECTION_SETTING.SCATTERCORRECTION_FilterType:
                                         sw.Write(param.nFilterType);
@@ -145,7 +146,7 @@ namespace TomoRecon
                                         sw.Write(param.nFilterFWHM);
                                         break;
                                     case SCATTERCORRECTION_SETTING.SCATTERCORRECTION_FilterCutOffFreq:
-                                        sw.Write(String.Format("{0:F9}", param.fFilterCutOffFreq));
+                                        sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fFilterCutOffFreq));
                                         break;
                                     case SCATTERCORRECTION_SETTING.SCATTERCORRECTION_FilterOrder:
                                         sw.Write(param.nFilterOrder);

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text;
 using NovelPathHelper;
 using System.IO;
+using System.Globalization;
 
 namespace TomoRecon
 {
@@ -102,10 +103,10 @@ namespace TomoRecon
                                 writer.Write(fbpParam.nOutputDataOffSet);
                                 break;
                             case FBP_RECON_SETTING.FBP_PrjBinSize:
-                                writer.Write(String.Format("{0:F9}", fbpParam.fPrjBinSize));
+                                writer.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", fbpParam.fPrjBinSize));
                                 break;
                             case FBP_RECON_SETTING.FBP_PrjSliceThickness:
-                                writer.Write(String.Format("{0:F9}", fbpParam.fPrjSliceThickness));
+                                writer.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", fbpParam.fPrjSliceThickness));
                                 break;
                             case FBP_RECON_SETTING.FBP_AngleRangeOfSimpleOrbit:
                                 writer.Write(fbpParam.nAngleRangeOfSimpleOrbit);

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using NovelPathHelper;
@@ -175,19 +176,19 @@ namespace TomoRecon
                                         }
                                     case Filter_SETTING.FILTER_PixelSize_x:
                                         {
-                                            sw.Write(String.Format("{0:F9}", param.fPixelSize_x));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fPixelSize_x));
                                             break;
                                         }
 
                                     case Filter_SETTING.FILTER_PixelSize_Y:
                                         {
-                                            sw.Write(String.Format("{0:F9}", param.fPixelSize_Y));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fPixelSize_Y));
                                             break;
                                         }
 
                                     case Filter_SETTING.FILTER_SliceThickness:
                                         {
-                                            sw.Write(String.Format("{0:F9}", param.fSliceThickness));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSliceThickness));
                                             break;
                                         }
                                     case Filter_SETTING.FILTER_Type:
@@ -207,7 +208,7 @@ namespace TomoRecon
                                         }
                                     case Filter_SETTING.FILTER_CutOff:
                                         {
-                                            sw.Write(String.Format("{0:F9}", param.fCutOff));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCutOff));
                                             break;
                                         }
                                     case Filter_SETTING.FILTER_Order:

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using NovelPathHelper;
@@ -276,54 +277,54 @@ namespace TomoRecon
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_CTPixelSizeX:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fCTPixelSizeX));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fCTPixelSizeX));
                                             break;
                                         }
 
                                     case MUMAP_SETTING.MUMAP_SETTING_CTPixelSizeY:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fCTPixelSizeY));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fCTPixelSizeY));
                                             break;
                                         }
 
                                     case MUMAP_SETTING.MUMAP_SETTING_CTPixelSizeZ:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fCTPixelSizeZ));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fCTPixelSizeZ));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_CTPositionX:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fCTPositionX));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fCTPositionX));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_CTPositionY:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fCTPositionY));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fCTPositionY));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_CTPositionZ:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fCTPositionZ));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fCTPositionZ));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_CTEnergy:
                                         {
-                                            sw.Write(String.Format("{0:F9}", param.fCTEnergy));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fCTEnergy));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_SPECTPixelSizeX:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fSPECTPixelSizeX));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fSPECTPixelSizeX));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_SPECTPixelSizeY:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fSPECTPixelSizeY));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fSPECTPixelSizeY));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_SPECTSliceThickness:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fSPECTSliceThickness));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fSPECTSliceThickness));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_SPECTXDimSize:
@@ -343,37 +344,37 @@ namespace TomoRecon
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_SPECTPositionX:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fSPECTPositionX));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fSPECTPositionX));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_SPECTPositionY:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fSPECTPositionY));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fSPECTPositionY));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_SPECTPositionZ:
                                         {
-                                            sw.Write(String.Format("{0:F18}", param.fSPECTPositionZ));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F18}", param.fSPECTPositionZ));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_SPECTCenterOffsetX:
                                         {
-                                            sw.Write(String.Format("{0:F9}", param.dSPECTCenterOffsetX));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.dSPECTCenterOffsetX));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_SPECTCenterOffsetY:
                                         {
-                                            sw.Write(String.Format("{0:F9}", param.dSPECTCenterOffsetY));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.dSPECTCenterOffsetY));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_SPECTCenterOffsetZ:
                                         {
-                                            sw.Write(String.Format("{0:F9}", param.dSPECTCenterOffsetZ));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.dSPECTCenterOffsetZ));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_SPECTEnergy:
                                         {
-                                            sw.Write(String.Format("{0:F9}", param.fSPECTEnergy));
+                                            sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", param.fSPECTEnergy));
                                             break;
                                         }
                                     case MUMAP_SETTING.MUMAP_SETTING_RegistMatrixName:

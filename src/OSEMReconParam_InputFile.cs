@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.IO;
+using System.Globalization;
 
 namespace TomoRecon
 {
@@ -99,17 +100,17 @@ namespace TomoRecon
                             case SPECT_OSEM_RECON_SETTING.OSEM_NumofGates: sw.Write(osemParam.nNumofGates); break;
                             case SPECT_OSEM_RECON_SETTING.OSEM_PrjDataType: sw.Write(osemParam.nPrjDataType); break;
                             case SPECT_OSEM_RECON_SETTING.OSEM_PrjDataOffSet: sw.Write(osemParam.nPrjDataOffSet); break;
-                            case SPECT_OSEM_RECON_SETTING.OSEM_PrjBinSize: sw.Write(String.Format("{0:F9}", osemParam.fPrjBinSize)); break;
-                            case SPECT_OSEM_RECON_SETTING.OSEM_PrjSliceThickness: sw.Write(String.Format("{0:F9}", osemParam.fPrjSliceThickness)); break;
-                            case SPECT_OSEM_RECON_SETTING.OSEM_AngleRangeOfSimpleOrbit: sw.Write(String.Format("{0:F2}", osemParam.fAngleRangeOfSimpleOrbit)); break;
-                            case SPECT_OSEM_RECON_SETTING.OSEM_StartAngleOfSimpleOrbit: sw.Write(String.Format("{0:F2}", osemParam.fStartAngleOfSimpleOrbit)); break;
+                            case SPECT_OSEM_RECON_SETTING.OSEM_PrjBinSize: sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", osemParam.fPrjBinSize)); break;
+                            case SPECT_OSEM_RECON_SETTING.OSEM_PrjSliceThickness: sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", osemParam.fPrjSliceThickness)); break;
+                            case SPECT_OSEM_RECON_SETTING.OSEM_AngleRangeOfSimpleOrbit: sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F2}", osemParam.fAngleRangeOfSimpleOrbit)); break;
+                            case SPECT_OSEM_RECON_SETTING.OSEM_StartAngleOfSimpleOrbit: sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F2}", osemParam.fStartAngleOfSimpleOrbit)); break;
                             case SPECT_OSEM_RECON_SETTING.OSEM_UseComplexOrbit: sw.Write(osemParam.nUseComplexOrbit); break;
-                            case SPECT_OSEM_RECON_SETTING.OSEM_ColFace_To_CenterOfFOV: sw.Write(String.Format("{0:F2}", osemParam.dColFaceToCenterOfFOV)); break;
+                            case SPECT_OSEM_RECON_SETTING.OSEM_ColFace_To_CenterOfFOV: sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F2}", osemParam.dColFaceToCenterOfFOV)); break;
                             case SPECT_OSEM_RECON_SETTING.OSEM_CpOrbitFileName: sw.Write(osemParam.strCpOrbitFileName); break;
                             case SPECT_OSEM_RECON_SETTING.OSEM_OutputImageFileName: sw.Write(osemParam.strOutputImageFileName); break;
                             case SPECT_OSEM_RECON_SETTING.OSEM_Output_Image_Header_OffSet: sw.Write(osemParam.nOutput_Image_Header_OffSet); break;
-                            case SPECT_OSEM_RECON_SETTING.OSEM_Image_Pixel_Width: sw.Write(String.Format("{0:F9}", osemParam.fImage_Pixel_Width)); break;
-                            case SPECT_OSEM_RECON_SETTING.OSEM_Image_Pixel_Height: sw.Write(String.Format("{0:F9}", osemParam.fImage_Pixel_Height)); break;
+                            case SPECT_OSEM_RECON_SETTING.OSEM_Image_Pixel_Width: sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", osemParam.fImage_Pixel_Width)); break;
+                            case SPECT_OSEM_RECON_SETTING.OSEM_Image_Pixel_Height: sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F9}", osemParam.fImage_Pixel_Height)); break;
 
                             case SPECT_OSEM_RECON_SETTING.OSEM_Iterations: sw.Write(osemParam.nIterations); break;
                             case SPECT_OSEM_RECON_SETTING.OSEM_Number_of_Views_Per_Subset: sw.Write(osemParam.nNumber_of_Views_Per_Subset); break;
@@ -117,10 +118,10 @@ namespace TomoRecon
                             case SPECT_OSEM_RECON_SETTING.OSEM_System_Model: sw.Write(osemParam.nSystem_Model); break;
                             case SPECT_OSEM_RECON_SETTING.OSEM_AtnMap_File_Name: sw.Write(osemParam.strAtnMap_File_Name); break;
                             case SPECT_OSEM_RECON_SETTING.OSEM_AtnMap_Data_Header_OffSet: sw.Write(osemParam.nOAtnMap_Data_Header_OffSet); break;
-                            case SPECT_OSEM_RECON_SETTING.OSEM_Gap: sw.Write(String.Format("{0:F2}", osemParam.fGap)); break;
-                            case SPECT_OSEM_RECON_SETTING.OSEM_Collimator_Hole_Length: sw.Write(String.Format("{0:F2}", osemParam.fCollimator_Hole_Length)); break;
-                            case SPECT_OSEM_RECON_SETTING.OSEM_Collimator_Hole_Diameter: sw.Write(String.Format("{0:F2}", osemParam.fCollimator_Hole_Diameter)); break;
-                            case SPECT_OSEM_RECON_SETTING.OSEM_Intrinsic_FWHM: sw.Write(String.Format("{0:F2}", osemParam.fIntrinsic_FWHM)); break;
+                            case SPECT_OSEM_RECON_SETTING.OSEM_Gap: sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F2}", osemParam.fGap)); break;
+                            case SPECT_OSEM_RECON_SETTING.OSEM_Collimator_Hole_Length: sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F2}", osemParam.fCollimator_Hole_Length)); break;
+                            case SPECT_OSEM_RECON_SETTING.OSEM_Collimator_Hole_Diameter: sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F2}", osemParam.fCollimator_Hole_Diameter)); break;
+                            case SPECT_OSEM_RECON_SETTING.OSEM_Intrinsic_FWHM: sw.Write(String.Format(CultureInfo.InvariantCulture, "{0:F2}", osemParam.fIntrinsic_FWHM)); break;
                             case SPECT_OSEM_RECON_SETTING.OSEM_Scatter_Prj_Est_File: sw.Write(osemParam.strScatter_Prj_Est_File); break;
 
                         }

@@ -275,7 +275,8 @@ namespace AlgorithmWrapperCS
 
         static int integer(Dictionary<string, string> p, string strKey) => int.Parse(str(p, strKey), CultureInfo.CurrentCulture);
 
-        static double real(Dictionary<string, string> p, string strKey) => double.Parse(str(p, strKey), CultureInfo.CurrentCulture);
+        // numbers are read and written with a decimal point, as the native library does in the C locale
+        static double real(Dictionary<string, string> p, string strKey) => double.Parse(str(p, strKey), CultureInfo.InvariantCulture);
 
         // nCount samples at nOffset; codes 0 = UInt16, 1 = float, 2 = Int16 (bOSEMCodes: 0 = byte, 1 = UInt16, 2 = Int16, 4 = float)
         static float[] readSamples(string strPath, long nOffset, int nCount, int nType, bool bOSEMCodes = false)
@@ -981,10 +982,10 @@ namespace AlgorithmWrapperCS
                     File.WriteAllLines(str(p, "OutputParameterPathFileName"), new[]
                     {
                         "# automatic cardiac reorientation results",
-                        "TranslationRotatedMatrix:=" + string.Join(",", rot),
-                        "AlphaAngle:=" + dAlpha,
-                        "BeltaAngle:=" + dBeta,
-                        "GeneralEllipsoidCenter:=" + string.Join(",", centre),
+                        "TranslationRotatedMatrix:=" + string.Join(",", rot.Select(v => v.ToString(CultureInfo.InvariantCulture))),
+                        "AlphaAngle:=" + dAlpha.ToString(CultureInfo.InvariantCulture),
+                        "BeltaAngle:=" + dBeta.ToString(CultureInfo.InvariantCulture),
+                        "GeneralEllipsoidCenter:=" + string.Join(",", centre.Select(v => v.ToString(CultureInfo.InvariantCulture))),
                     });
                 }
                 catch (IOException)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using TomoRecon;
@@ -69,6 +70,21 @@ namespace TomoRecon.Tests
             Assert.Equal(0, engine.doRecon(request, ref result));
             Assert.True(File.Exists(Path.Combine(strDir, "acr_4_0_" + result.ReconedDataPath)));
             Assert.Equal(2, result.ReorientationResults.Count);
+
+            // a machine whose regional settings write a decimal comma
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                request.Manufacture = "PHILIPS";
+                Assert.Equal(0, engine.doRecon(request, ref result));
+                Assert.InRange(result.ReorientationResults[1].Alpha, 25, 35);
+                Assert.InRange(result.ReorientationResults[1].RotationCenter[2], centre[2] - 1, centre[2] + 1);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }
