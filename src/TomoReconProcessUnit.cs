@@ -454,7 +454,7 @@ namespace TomoRecon
 
                 if (paramInProto.EnableCardiacReOrientation)
                 {
-                    doCardiacReOrientation(resultInProto, paramInProto.Manufacture);
+                    nRet = doCardiacReOrientation(resultInProto, paramInProto.Manufacture);
                 }
 
 
@@ -469,6 +469,7 @@ namespace TomoRecon
                 }
                 else
                 {
+                    resultInProto.Outcome = "Failed";
                     m_eWorkStatus = WorkingStatus.FAILED;
 
                     m_logger.info("Working Status changed to failed after calcing: " + m_strReconID);
@@ -1045,6 +1046,7 @@ namespace TomoRecon
         private int doCardiacReOrientation(ReconResult_Proto resultProto, string strManufactureName)
         {
             int nRet = 0;
+            int nRetOfFailedSlot = 0;// a later time slot's success does not hide a failed one
             m_logger.info("doCardiacReOrientation begins...");
 
             List<AutoCardiacReorientationParams> autoCardiacReorientationParams = new List<AutoCardiacReorientationParams>();
@@ -1156,12 +1158,14 @@ namespace TomoRecon
 
                                 m_infos.Add(null);
                                 m_logger.info("doCardiacReorientation failed, reason: " + strTemp + ", ReconID: " + m_strReconID);
+                                nRetOfFailedSlot = nRet;
                             }
                         }
                         else
                         {
                             m_logger.info(string.Format("faile to write acr par file: SlotIdx = {0:D}, ReconID = {1:S}", idx_ts, m_strReconID));
                             nRet = -1;
+                            nRetOfFailedSlot = nRet;
                         }
                     }
                     else
@@ -1199,7 +1203,7 @@ namespace TomoRecon
             m_logger.info("doCardiacReorientation ends..., ReconID: " + m_strReconID);
 
 
-            return nRet;
+            return nRetOfFailedSlot;
         }
 
         #endregion

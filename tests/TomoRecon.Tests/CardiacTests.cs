@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using AlgorithmWrapperCS;
 using TomoRecon;
 using Xunit;
 
@@ -85,6 +86,22 @@ namespace TomoRecon.Tests
             {
                 CultureInfo.CurrentCulture = culture;
             }
+
+            // a reorientation stopped in the first time slot fails the task, though the second one succeeds
+            bool bStopped = false;
+            engine.registMessageCallback(s =>
+            {
+                if (!bStopped && s.AlgorithmName == "doCardiacReorientation" && s.StatusType == "Alg_Progress")
+                {
+                    bStopped = true;
+                    engine.Stop();
+                }
+            });
+            request.Manufacture = "GE";
+            Assert.NotEqual(0, engine.doRecon(request, ref result));
+            Assert.True(bStopped);
+            Assert.Equal("Failed", result.Outcome);
+            Assert.Equal(WorkingStatus.FAILED, engine.getWorkingStatus());
         }
     }
 }
