@@ -648,6 +648,11 @@ namespace TomoRecon
 
             m_listSpect.Clear();
             m_listEnabledDSNames.Clear();
+            m_strSelectedDSName = "";
+
+            m_dictDSName2LatestReconResult.Clear();
+            m_dictDSName2LatestReconResult_Preview.Clear();
+            m_dictDSName2IsotopeInfo.Clear();
         }
 
         /// <summary>

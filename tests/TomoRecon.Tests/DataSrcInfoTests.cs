@@ -127,6 +127,13 @@ namespace TomoRecon.Tests
             Assert.True(ds.updateReconPreviewResult(strName, first));
             Assert.False(ds.updateReconPreviewResult4CurrentDS(older));
             Assert.Same(first, ds.getReconedPreviewResultByDSName(strName));
+
+            // the same data loaded again after Clear starts without the earlier results
+            ds.Clear();
+            Assert.Equal("", ds.SelectedDSName);
+            ds.Add(inst, null);
+            Assert.Null(ds.ReconedResult4CurrentDS);
+            Assert.Null(ds.ReconedPreviewResult4CurrentDS);
         }
     }
 }
