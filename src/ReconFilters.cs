@@ -236,7 +236,7 @@ namespace TomoRecon
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(FilterDim, FWHM, KernelSize[0], KernelSize[1], KernelSize[2]);
         }
 
         public override string ToString4Scatt()
@@ -300,7 +300,7 @@ namespace TomoRecon
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return HashCode.Combine(FilterType, FilterDim, Order, CutoffFreq);
         }
 
         public override string ToString4Scatt()

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using TomoRecon;
 using Xunit;
 
@@ -105,6 +106,10 @@ namespace TomoRecon.Tests
             Assert.True(b != new FrequencyDomainFilter(NMFilterType.FT_Butterworth, NMFilterDim.FD_FD2D, 0.4, 7));
             Assert.False(b.Equals(new FrequencyDomainFilter(NMFilterType.FT_Hanning, NMFilterDim.FD_FD2D, 0.35, 7)));
             Assert.False(b.Equals(g));
+
+            // equal filters are one key in a set
+            Assert.Single(new HashSet<FilterInfo> { g, new GaussianFilter(NMFilterDim.FD_SD3D, 8, 5, 5, 5) });
+            Assert.Single(new HashSet<FilterInfo> { b, new FrequencyDomainFilter(NMFilterType.FT_Butterworth, NMFilterDim.FD_FD2D, 0.35, 7) });
         }
     }
 }
