@@ -53,9 +53,9 @@ namespace TomoRecon
         public static bool SaveFBP_TomoReconInputFile(string strFilePath, FBPReconParam fbpParam)
         {
             string strTomoConfigTemplate = AlgorithmHelper.AlgorithmReconTemplatesPath + "/FBP_Recon_Template.par";
-            StreamReader reader = new StreamReader(strTomoConfigTemplate, Encoding.Default);
-            FileStream fStream = new FileStream(strFilePath, FileMode.Create);
-            StreamWriter writer = new StreamWriter(fStream);
+            using StreamReader reader = new StreamReader(strTomoConfigTemplate, Encoding.Default);
+            using FileStream fStream = new FileStream(strFilePath, FileMode.Create);
+            using StreamWriter writer = new StreamWriter(fStream);
 
             string strReadLine = "";
 

@@ -74,10 +74,10 @@ namespace TomoRecon
         public static bool SaveOSEM_TomoReconInputFile(string strFilePath, OSEMReconParam osemParam)
         {
             string strPath = NovelPathHelper.AlgorithmHelper.AlgorithmReconTemplatesPath + "/OSEM_Recon_Template.par";
-            StreamReader sr = new StreamReader(strPath, System.Text.Encoding.Default);
+            using StreamReader sr = new StreamReader(strPath, System.Text.Encoding.Default);
 
-            FileStream fs = new FileStream(strFilePath, FileMode.Create);
-            StreamWriter sw = new StreamWriter(fs);
+            using FileStream fs = new FileStream(strFilePath, FileMode.Create);
+            using StreamWriter sw = new StreamWriter(fs);
 
             string line;
             while ((line = sr.ReadLine()) != null)
